@@ -1,7 +1,4 @@
-using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.IO;
-using CadConverter.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,11 +9,16 @@ public static partial class CadConverterService
 {
     /// <summary>
     /// Converts one drawing entity into model shapes; entities of a type not matched below, and
-    /// invisible ones, add nothing. TransformPoint and TransformAngle are called throughout but not
-    /// defined here, so the offset, scale and rotation parameters are assumed to feed them.
+    /// invisible ones, add nothing. The offset, scale and rotation parameters feed the local
+    /// TransformPoint and TransformAngle, which turn radians into the degrees ArcData holds.
     /// </summary>
     private static void ReadEntity(Entity entity, CadEntityData data, double offsetX, double offsetY, double scaleX, double scaleY, double rotation)
     {
+        (double X, double Y) TransformPoint(double x, double y) =>
+            CadConverterService.TransformPoint(x, y, offsetX, offsetY, scaleX, scaleY, rotation);
+        double TransformAngle(double angle) =>
+            (Math.Atan2(Math.Sin(angle) * scaleY, Math.Cos(angle) * scaleX) + rotation) * 180 / Math.PI;
+
         if (!CadConverterUtils.IsEntityVisible(entity))
             return;
 

@@ -7,23 +7,13 @@ using System.Windows.Media.Imaging;
 using System.Xml.Linq;
 using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.IO;
-using netDxf;
-using SixLabors.ImageSharp;
 using Bitmap = System.Drawing.Bitmap;
 using Rectangle = System.Drawing.Rectangle;
-using PdfSharpCore.Drawing;
-using XFont = PdfSharpCore.Drawing.XFont;
 using PdfSharpCore.Pdf;
 using Path = System.IO.Path;
-using PdfSharpCore.Fonts;
-using ACadSharp.Geometry;
-using ACadSharp.Tables;
-using PdfSharpCore.Pdf.IO;
 using Font = PdfSharpCore.Drawing.XFont;
 using Pen = System.Drawing.Pen;
 using Brush = System.Drawing.Brush;
-using Polyline = ACadSharp.Entities.Polyline;      
 
 namespace CadConverter.Services
 {
@@ -368,7 +358,7 @@ namespace CadConverter.Services
                     }
                 }
 
-                var bounds = CadConverterUtils.GetTightContentBounds(data);
+                var bounds = GetTightContentBounds(data);
                 
                 // Each dimension has a floor of 1, so empty or single-point content never divides
                 // by zero when scaling.
@@ -619,7 +609,7 @@ namespace CadConverter.Services
                 
                 options.ProgressCallback?.Invoke(95);
                 // Success is judged by whether the output file exists, not by the process result.
-                return !File.Exists(outputPath) ? new ConvertResult { Success = false, Message = $"Inkscape转换失败: {result.Error}" }
+                return !File.Exists(outputPath) ? new ConvertResult { Success = false, Message = $"Inkscape转换失败: {result.output}" }
                     : new ConvertResult { Success = true, Message = "转换成功", OutputPath = outputPath };
             }
             finally { try { if (File.Exists(tempSvg)) File.Delete(tempSvg); } catch { } }

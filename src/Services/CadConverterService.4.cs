@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using netDxf;
-using netDxf.Entities;
 using Svg;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Drawing.Processing;
@@ -139,8 +137,8 @@ namespace CadConverter.Services
                     // The image Y axis points down, so CAD Y is measured up from the bottom
                     // margin.
                     var points = solid.Points.Select(p => new PointF(
-                        (float)(20 + (p.x - bounds.minX) * scale),
-                        (float)(height - 20 - (p.y - bounds.minY) * scale)
+                        (float)(20 + (p.X - bounds.minX) * scale),
+                        (float)(height - 20 - (p.Y - bounds.minY) * scale)
                     )).ToArray();
                     
                     ctx.FillPolygon(color, points);
@@ -157,8 +155,8 @@ namespace CadConverter.Services
                     if (boundary.Count >= 3)
                     {
                         var points = boundary.Select(p => new PointF(
-                            (float)(20 + (p.x - bounds.minX) * scale),
-                            (float)(height - 20 - (p.y - bounds.minY) * scale)
+                            (float)(20 + (p.X - bounds.minX) * scale),
+                            (float)(height - 20 - (p.Y - bounds.minY) * scale)
                         )).ToArray();
                         
                         if (hatch.IsSolid)
@@ -273,8 +271,8 @@ namespace CadConverter.Services
                     Color color = useEntityColors ? GetImageColorForIndex(poly.Color, bgColor) : defaultColor;
                     float lineThickness = GetLineWidth(poly.LineWeight);
                     var points = poly.Points.Select(p => new PointF(
-                        (float)(20 + (p.x - bounds.minX) * scale),
-                        (float)(height - 20 - (p.y - bounds.minY) * scale)
+                        (float)(20 + (p.X - bounds.minX) * scale),
+                        (float)(height - 20 - (p.Y - bounds.minY) * scale)
                     )).ToList();
                     
                     // 如果是闭合多段线，添加首点到尾点的连线
@@ -523,8 +521,8 @@ namespace CadConverter.Services
                             var points = new SvgPointCollection();
                             foreach (var p in boundary)
                             {
-                                points.Add(new SvgUnit(TransformX(p.x)));
-                                points.Add(new SvgUnit(TransformY(p.y)));
+                                points.Add(new SvgUnit(TransformX(p.X)));
+                                points.Add(new SvgUnit(TransformY(p.Y)));
                             }
                             
                             if (hatch.IsSolid)
@@ -562,8 +560,8 @@ namespace CadConverter.Services
                         
                         foreach (var p in solid.Points)
                         {
-                            points.Add(new SvgUnit(TransformX(p.x)));
-                            points.Add(new SvgUnit(TransformY(p.y)));
+                            points.Add(new SvgUnit(TransformX(p.X)));
+                            points.Add(new SvgUnit(TransformY(p.Y)));
                         }
                         
                         svgDoc.Children.Add(new SvgPolygon
@@ -697,8 +695,8 @@ namespace CadConverter.Services
                         
                         foreach (var p in poly.Points)
                         {
-                            points.Add(new SvgUnit(TransformX(p.x)));
-                            points.Add(new SvgUnit(TransformY(p.y)));
+                            points.Add(new SvgUnit(TransformX(p.X)));
+                            points.Add(new SvgUnit(TransformY(p.Y)));
                         }
                         
                         if (poly.IsClosed)

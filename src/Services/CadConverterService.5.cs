@@ -4,23 +4,10 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Windows.Media;
 using System.Text;
-using Svg;
 using netDxf;
-using AcadImage = ACadSharp.Entities.Image;
-using SixLabors.Fonts;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
 using SixLabors.ImageSharp.Drawing.Processing;
-using SIF = SixLabors.ImageSharp.Image;
-using SISize = SixLabors.ImageSharp.Size;
-using SIRectangle = SixLabors.ImageSharp.Rectangle;
-using SIPoint = SixLabors.ImageSharp.Point;
-using SIPointF = SixLabors.ImageSharp.PointF;
-using SISizeF = SixLabors.ImageSharp.SizeF;
-using SIColor = SixLabors.ImageSharp.Color;
-using SIPixelFormat = SixLabors.ImageSharp.PixelFormats.Rgba32;
-using SIProcessing = SixLabors.ImageSharp.Processing;
-using SixLabors.ImageSharp.ColorSpaces;
 
 namespace CadConverter.Services
 {

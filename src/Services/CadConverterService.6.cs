@@ -14,7 +14,7 @@ namespace CadConverter.Services
 {
     public static partial class CadConverterService
     {
-        private static ConvertResult ConvertPdfToCadViaPdfPig(string inputPath, string outputPath)
+        private static ConvertResult ConvertPdfToCadViaPdfPig(string inputPath, string outputPath, bool binary = false)
         {
             try
             {
@@ -39,7 +39,7 @@ namespace CadConverter.Services
                     }
                 }
 
-                dxf.Save(outputPath);
+                dxf.Save(outputPath, binary);
                 return new ConvertResult { Success = true, OutputPath = outputPath };
             }
             catch (Exception ex)

@@ -11,19 +11,8 @@ using System.Windows.Controls;
 using System.Windows.Media.TextFormatting;
 using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.EntityBase;
 using ACadSharp.IO;
-using ACadSharp.Objects;
 using ACadSharp.Tables;
-using ACadSharp.XData;
-using CSMath;
-using CSUtilities.Converters;
-using PdfSharpCore.Pdf;
-using PdfSharpCore.Pdf.Content;
-using PdfSharpCore.Pdf.Content.Objects;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
 
 namespace CadConverter.Services
 {
@@ -490,6 +479,8 @@ namespace CadConverter.Services
                 // Any format string containing "dwg" selects DWG output. DWG is produced by
                 // writing a temporary DXF first and converting it afterwards.
                 bool isDwg = options.OutputFormat.ToLower().Contains("dwg");
+                bool isBinary = options.OutputFormat.ToLower().Contains("binary");
+                if (options.SplitPages) return ConvertPdfPagesSeparately(inputPath, outputDir, options);
                 string finalOutputPath = BuildOutputPath( outputDir, baseName, isDwg ? "dwg" : "dxf", null, options.FileNameTemplate);
                 // The GUID keeps temp names unique across concurrent or repeated runs of the same
                 // input.
@@ -501,7 +492,7 @@ namespace CadConverter.Services
                 // conversion of its DXF fails, the DXF result is returned instead.
                 if (inkscapePath == null)
                 {
-                    var fallbackResult = ConvertPdfToCadViaPdfPig(inputPath, dxfOutput);
+                    var fallbackResult = ConvertPdfToCadViaPdfPig(inputPath, dxfOutput, isBinary);
                     if (!fallbackResult.Success)
                     {
                         string toolsDir = GetInkscapeToolsDir();
@@ -544,7 +535,7 @@ namespace CadConverter.Services
                 // status.
                 if (!File.Exists(dxfOutput))
                 {
-                    var fallbackResult = ConvertPdfToCadViaPdfPig(inputPath, dxfOutput);
+                    var fallbackResult = ConvertPdfToCadViaPdfPig(inputPath, dxfOutput, isBinary);
                     if (!fallbackResult.Success)
                     {
                         return new ConvertResult { Success = false, Message = "Inkscape转换失败: " + (string.IsNullOrEmpty(inkscapeOutput) ? "未知错误" : inkscapeOutput) + "；PdfPig 转换也失败: " + fallbackResult.Message };
@@ -613,11 +604,61 @@ namespace CadConverter.Services
                     return new ConvertResult { Success = true, Message = "DWG 转换失败 (" + dwgResult.Message + ")，已保存为 DXF 格式", OutputPath = dxfPath };
                 }
 
+                if (isBinary)
+                {
+                    // Inkscape 只写 ASCII DXF，选择二进制时重写一次
+                    CadDocument doc;
+                    using (var reader = new DxfReader(dxfOutput)) doc = reader.Read();
+                    using (var writer = new DxfWriter(dxfOutput, doc, true)) writer.Write();
+                }
+
                 return new ConvertResult { Success = true, Message = "转换成功", OutputPath = finalOutputPath };
             }
             catch (Exception ex)
             {
                 return new ConvertResult { Success = false, Message = "转换失败: " + ex.Message };
+            }
+        }
+
+        /// <summary>
+        /// 每页单独输出：多页 PDF 逐页拆成单页 PDF，各自按合并方式转换；返回最后一页的结果，任一页失败即停止。
+        /// </summary>
+        private static ConvertResult ConvertPdfPagesSeparately(string inputPath, string outputDir, ConvertOptions options)
+        {
+            var pageOptions = new ConvertOptions
+            {
+                OutputFormat = options.OutputFormat,
+                FileNameTemplate = options.FileNameTemplate,
+                ProgressCallback = options.ProgressCallback,
+                SplitPages = false
+            };
+            string tempDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            try
+            {
+                using var source = PdfSharpCore.Pdf.IO.PdfReader.Open(inputPath, PdfSharpCore.Pdf.IO.PdfDocumentOpenMode.Import);
+                if (source.PageCount <= 1) return ConvertPdfToCad(inputPath, outputDir, pageOptions);
+                Directory.CreateDirectory(tempDir);
+                ConvertResult result = new ConvertResult();
+                for (int i = 0; i < source.PageCount && (i == 0 || result.Success); i++)
+                {
+                    // 单页文件以“原名_页码”命名，输出文件名随之带上页码
+                    string pagePdf = Path.Combine(tempDir, $"{Path.GetFileNameWithoutExtension(inputPath)}_{i + 1}.pdf");
+                    using (var page = new PdfSharpCore.Pdf.PdfDocument())
+                    {
+                        page.AddPage(source.Pages[i]);
+                        page.Save(pagePdf);
+                    }
+                    result = ConvertPdfToCad(pagePdf, outputDir, pageOptions);
+                }
+                return result;
+            }
+            catch (Exception ex)
+            {
+                return new ConvertResult { Success = false, Message = "转换失败: " + ex.Message };
+            }
+            finally
+            {
+                try { if (Directory.Exists(tempDir)) Directory.Delete(tempDir, true); } catch { }
             }
         }
 

@@ -1,23 +1,8 @@
 using System;
 using System.IO;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.Content;
-using ACadSharp.IO;
-using ACadSharp;
-using ACadSharp.Entities;
 using CSMath;
-using netDxf;
-using netDxf.Entities;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
-using SixLabors.ImageSharp.Processing;
-using SixLabors.ImageSharp.Drawing.Processing;
-using Svg;
-using PdfSharpCore.Drawing;
-using PdfSharpCore.Pdf;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Win32;
 
 namespace CadConverter.Services
 {

@@ -1,21 +1,13 @@
 using System;
 using System.IO;
-using ACadEntity = ACadSharp.Entities.Entity;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
-using ACadSharp.Objects;
-using ACadSharp.Tables;
-using CadConverter.Converters;
-using CadConverter.Parsers;
-using PdfSharpCore.Pdf;
 using SixLabors.Fonts;
-using PdfSharpCore.Drawing;
 using netDxf;
-using netDxf.Tables;
 
 namespace CadConverter.Services
 {
@@ -164,6 +156,40 @@ namespace CadConverter.Services
                         ReadInsertEntity(curInsert, data, 0, 0, 1.0, 1.0, 0);
                     else
                         ReadEntity(entity, data, 0, 0, 1.0, 1.0, 0);
+                }
+            }
+            return data;
+        }
+
+        /// <summary>
+        /// netDxf 读出的实体（直线、圆、多段线、实体填充、文字）转换为统一数据
+        /// </summary>
+        private static CadEntityData ReadEntitiesFromNetDxfDocument(DxfDocument doc)
+        {
+            var data = new CadEntityData();
+            foreach (var entity in doc.Entities.All)
+            {
+                int color = entity.Color.Index;
+                // Lineweights are hundredths of a millimetre; the ByLayer, ByBlock and Default
+                // markers are negative and give 0.
+                double lw = Math.Max(0, (int)entity.Lineweight) / 100.0;
+                switch (entity)
+                {
+                    case netDxf.Entities.Line l:
+                        data.Lines.Add(new LineData(l.StartPoint.X, l.StartPoint.Y, l.EndPoint.X, l.EndPoint.Y, color, lw));
+                        break;
+                    case netDxf.Entities.Circle c:
+                        data.Circles.Add(new CircleData(c.Center.X, c.Center.Y, c.Radius, color, lw));
+                        break;
+                    case netDxf.Entities.Polyline2D p:
+                        data.Polylines.Add(new PolylineData(p.Vertexes.Select(v => (v.X, v.Y)).ToList(), p.IsClosed, color, lw));
+                        break;
+                    case netDxf.Entities.Solid s:
+                        data.Solids.Add(new SolidData(new[] { s.FirstVertex, s.SecondVertex, s.ThirdVertex, s.FourthVertex }.Select(v => (v.X, v.Y)).ToList(), color));
+                        break;
+                    case netDxf.Entities.Text t:
+                        data.Texts.Add(new TextData(t.Position.X, t.Position.Y, t.Value, t.Height, color));
+                        break;
                 }
             }
             return data;

@@ -1,10 +1,5 @@
-using ACadSharp;
 using ACadSharp.Entities;
-using ACadSharp.Tables;
 using netDxf;
-using netDxf.Entities;
-using netDxf.Tables;
-using PdfSharpCore;
 using PdfSharpCore.Pdf;
 using System;
 using System.Collections.Generic;

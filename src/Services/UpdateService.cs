@@ -21,9 +21,9 @@ namespace CadConverter.Services
 
     public class UpdateService
     {
-        // 替换为您的实际软件标识符与 API 地址
-        private static readonly string SoftwareIdentifier = "YOUR_SOFTWARE_ID"; 
-        private static readonly string ApiCheckUrl = "http://software.meldalin.com:8000/api/v1/updates/check/"; 
+        // 软件编号与其他接口相同；服务器地址与 AuthService 相同（CADCONVERTER_SERVER 或官方服务器）
+        private static readonly string SoftwareIdentifier = AuthService.SoftwareNumber;
+        private static readonly string ApiCheckUrl = AuthService.ServerBase + "/api/v1/updates/check/";
 
         public static string CurrentVersion => "1.0.0"; // 可从 AssemblyInfo 或配置获取
 
