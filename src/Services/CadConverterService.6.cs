@@ -67,14 +67,14 @@ namespace CadConverter.Services
 
             foreach (var pdfPath in pathList)
             {
-                // A null colour means the path is not stroked or not filled; ByLayer is only a
-                // placeholder and is not drawn for that role.
-                bool stroke = pdfPath.StrokeColor != null;
-                bool fill = pdfPath.FillColor != null;
-                var strokeColor = stroke
+                // A path drawn in the default colour (black) carries no colour, so it takes ByLayer,
+                // which layer 0 shows as colour 7.
+                bool stroke = pdfPath.IsStroked;
+                bool fill = pdfPath.IsFilled;
+                var strokeColor = pdfPath.StrokeColor != null
                     ? RgbToAci(ToSystemColor(pdfPath.StrokeColor))
                     : AciColor.ByLayer;
-                var fillColor = fill
+                var fillColor = pdfPath.FillColor != null
                     ? RgbToAci(ToSystemColor(pdfPath.FillColor))
                     : AciColor.ByLayer;
 
@@ -156,7 +156,7 @@ namespace CadConverter.Services
 
             // 2. 提取文字
             var letters = page.Letters
-                .OrderByDescending(l => l.GlyphRectangle.Bottom) // PDF 从下往上排，CAD 需从上往下
+                .OrderByDescending(l => l.StartBaseLine.Y) // PDF 从下往上排，CAD 需从上往下；按基线排序，同一行的字母不被拆开
                 .ThenBy(l => l.GlyphRectangle.Left)
                 .ToList();
 

@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.Linq;
+using ACadSharp;
+using ACadSharp.Entities;
+using ACadSharp.Tables;
+using CadConverter.Services;
+using Xunit;
+
+namespace CadConverter.Tests
+{
+    public class RuleTests
+    {
+        [Fact]
+        public void EntityColours_ResolveByLayerByBlockAndGrey251()
+        {
+            var red = new Layer("WALLS") { Color = new Color(1) };
+            Assert.Equal(1, CadConverterUtils.GetEntityColor(new Line { Layer = red, Color = Color.ByLayer }));
+            Assert.Equal(7, CadConverterUtils.GetEntityColor(new Line { Layer = red, Color = Color.ByBlock }));
+            Assert.Equal(5, CadConverterUtils.GetEntityColor(new Line { Layer = red, Color = new Color(5) }));
+            // grey 251 on a layer with a standard colour takes the layer's colour
+            Assert.Equal(1, CadConverterUtils.GetEntityColor(new Line { Layer = red, Color = new Color(251) }));
+            Assert.Equal(251, CadConverterUtils.GetEntityColor(new Line { Layer = new Layer("G") { Color = new Color(30) }, Color = new Color(251) }));
+        }
+
+        [Fact]
+        public void DrawingColours_FollowTheBackgroundAndGreyTable()
+        {
+            foreach (int index in new[] { 0, 7, 256 })
+            {
+                Assert.Equal(System.Drawing.Color.Black.ToArgb(), CadConverterUtils.GetDrawingColor(index, false).ToArgb());
+                Assert.Equal(System.Drawing.Color.White.ToArgb(), CadConverterUtils.GetDrawingColor(index, true).ToArgb());
+            }
+            var grey = CadConverterUtils.GetDrawingColor(252, false);
+            Assert.Equal((105, 105, 105), (grey.R, grey.G, grey.B));
+            var red = CadConverterUtils.GetDrawingColor(1, true);
+            Assert.Equal((255, 0, 0), (red.R, red.G, red.B));
+            Assert.Equal("#000000", CadConverterUtils.GetHexColor(7));
+            Assert.Equal("#0000FF", CadConverterUtils.GetHexColor(5));
+        }
+
+        [Fact]
+        public void ContentBounds_LeaveOutAFarOutlier()
+        {
+            var data = new CadEntityData();
+            for (int i = 0; i <= 20; i++) data.Lines.Add(new LineData(i * 5, 0, i * 5, 50, 7));
+            data.Lines.Add(new LineData(1e6, 1e6, 1e6 + 1, 1e6 + 1, 7));
+
+            var (minX, minY, maxX, maxY) = CadConverterUtils.GetTightContentBounds(data);
+            Assert.Equal((0.0, 0.0, 100.0, 50.0), (minX, minY, maxX, maxY));
+            Assert.Equal((0.0, 0.0, 100.0, 100.0), CadConverterUtils.GetTightContentBounds(new CadEntityData()));
+        }
+
+        [Fact]
+        public void PaperSizesAndScale()
+        {
+            Assert.Equal((297.0, 420.0), CadConverterUtils.GetPaperSizeMm("A3 (297mmx420mm)"));
+            Assert.Equal((1000.0, 1414.0), CadConverterUtils.GetPaperSizeMm("B0 (1000mmx1414mm)"));
+            Assert.Equal((210.0, 297.0), CadConverterUtils.GetPaperSizeMm("Letter"));
+            Assert.Equal(0.5, CadConverterUtils.CalculateScale((0, 0, 200, 100), 100, 100));
+            // a single point counts as one unit wide; a zero-sized target falls back to 1
+            Assert.Equal(40, CadConverterUtils.CalculateScale((5, 5, 5, 5), 40, 60));
+            Assert.Equal(1, CadConverterUtils.CalculateScale((0, 0, 10, 10), 0, 0));
+        }
+
+        [Fact]
+        public void MTextCodes_AreStripped()
+        {
+            Assert.Equal("Hello World redx", CadConverterUtils.GetMTextPlainText(@"{\fArial|b0;Hello}\PWorld \C1;red\H2.5;x"));
+            Assert.Equal("1 half", CadConverterUtils.GetMTextPlainText(@"1\S1^2; \W0.8;half"));
+            Assert.Equal("", CadConverterUtils.GetMTextPlainText(null!));
+        }
+
+        [Fact]
+        public void DxfLineWeights_MapToTheNearestStandardWeight()
+        {
+            Assert.Equal(netDxf.Lineweight.W25, CadConverterUtils.MapToDxfLineWeight(0.26));
+            Assert.Equal(netDxf.Lineweight.W0, CadConverterUtils.MapToDxfLineWeight(0.01));
+            Assert.Equal(netDxf.Lineweight.W211, CadConverterUtils.MapToDxfLineWeight(5));
+        }
+    }
+}
