@@ -51,7 +51,7 @@ namespace CadConverter.Services
                     return new ConvertResult { Success = false, Message = "无法读取CAD文件" };
                 }
                 
-                var bounds = CadConverterUtils.GetTightContentBounds(cadData);
+                (double minX, double minY, double maxX, double maxY) bounds = GetTightContentBounds(cadData);
                 
                 int width, height;
                 // Unknown or missing quality values fall back to the normal resolution of
@@ -398,7 +398,7 @@ namespace CadConverter.Services
                 }
                 
                 float strokeWidth;
-                var bounds = CadConverterUtils.GetTightContentBounds(cadData);
+                (double minX, double minY, double maxX, double maxY) bounds = GetTightContentBounds(cadData);
                 // The extent is floored at 100 drawing units so that an empty drawing, a single
                 // point or a straight line never causes a division by zero or an infinite scale in
                 // svgScale.

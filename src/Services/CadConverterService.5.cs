@@ -328,7 +328,7 @@ namespace CadConverter.Services
                 if (data == null) return new ConvertResult { Success = false, Message = "无法读取CAD文件" };
                 // The tight content bounds feed both the W2D extents and the thumbnail scaling, so
                 // the two stay consistent.
-                var bounds = CadConverterUtils.GetTightContentBounds(data);
+                var bounds = GetTightContentBounds(data);
                 string fileName = Path.GetFileNameWithoutExtension(inputPath);
 
                 using (var fs = new System.IO.FileStream(outputPath, System.IO.FileMode.Create))

@@ -254,13 +254,13 @@ namespace CadConverter.Services
                 // Empty or hidden attribute values add nothing visible, so they are skipped before
                 // any transform work.
                 if (string.IsNullOrEmpty(att.Value) || att.IsInvisible) continue;
-                // Attribute insert points are transformed with the same accumulated values as
-                // block entities so text lands beside its block geometry.
+                // Attributes are stored already placed, in the coordinates of the space that holds
+                // the INSERT, so only the parent transform applies: none at the top level.
                 var (px, py) = TransformPoint(att.InsertPoint.X, att.InsertPoint.Y,
-                    insertX, insertY, totalScaleX, totalScaleY, totalRotation);
+                    parentX, parentY, parentScaleX, parentScaleY, parentRotation);
                 // Attribute height follows only the Y scale, and Abs keeps mirrored (negative)
                 // scales from producing a negative text height.
-                data.Texts.Add(new TextData(px, py, att.Value, att.Height * Math.Abs(totalScaleY), CadConverterUtils.GetEntityColor(att)));
+                data.Texts.Add(new TextData(px, py, att.Value, att.Height * Math.Abs(parentScaleY), CadConverterUtils.GetEntityColor(att)));
             }
         }
     }

@@ -71,20 +71,21 @@ namespace CadConverter.Tests
             Assert.True(result.Success, result.Message);
             using var image = Image.Load<Rgba32>(result.OutputPath);
             Assert.Equal((1920, 1080), (image.Width, image.Height));
-            // Content spans x 0..100 and y 0..90; with a 20 px margin the scale is 1040 / 90.
-            double s = 1040.0 / 90;
-            int X(double x) => (int)Math.Round(20 + x * s);
-            int Y(double y) => (int)Math.Round(1060 - y * s);
+            // Content (with the text's height) spans 0..100 both ways, padded by 1%; with a 20 px
+            // margin the scale is 1040 / 102.
+            double s = 1040.0 / 102;
+            int X(double x) => (int)Math.Round(20 + (x + 1) * s);
+            int Y(double y) => (int)Math.Round(1060 - (y + 1) * s);
             // Thin strokes are anti-aliased, so a colour counts when it dominates a pixel nearby.
             bool Near(int x, int y, Func<Rgba32, bool> colour) =>
                 Enumerable.Range(-1, 3).Any(dx => Enumerable.Range(-1, 3).Any(dy => colour(image[x + dx, y + dy])));
             Assert.True(Near(X(50), Y(0), c => c.R > 200 && c.G < 150 && c.B < 150), "red line");
             Assert.True(Near(X(60), Y(50), c => c.B > 200 && c.R < 150 && c.G < 150), "blue circle");
-            Assert.Equal(new Rgba32(0, 255, 0), image[X(90), Y(85)]);
+            Assert.Equal(new Rgba32(0, 255, 0), image[X(90), Y(95)]);
             Assert.Equal(new Rgba32(255, 255, 255), image[X(50), Y(30)]);
             bool textDrawn = false;
             for (int x = X(0); x < X(8) && !textDrawn; x++)
-                for (int y = 0; y < Y(88) && !textDrawn; y++)
+                for (int y = Y(100); y < Y(88) && !textDrawn; y++)
                     textDrawn = image[x, y].R < 80 && image[x, y].G < 80 && image[x, y].B < 80;
             Assert.True(textDrawn, "text not drawn");
         }
@@ -189,14 +190,17 @@ namespace CadConverter.Tests
                     TestFiles.Entity("LINE", "0", 1, (10, 0), (20, 0), (11, 10), (21, 0)),
                     TestFiles.Entity("ARC", "0", 1, (10, 0), (20, 0), (40, 5), (50, 0), (51, 90)),
                     new (int, object)[] { (0, "ENDBLK"), (8, "0") })
-                .Concat(TestFiles.Section("ENTITIES", TestFiles.Entity("INSERT", "0", 256, (2, "B"), (10, 100), (20, 100), (41, 2), (42, 2), (50, 90))))
+                .Concat(TestFiles.Section("ENTITIES", TestFiles.Entity("INSERT", "0", 256, (66, 1), (2, "B"), (10, 100), (20, 100), (41, 2), (42, 2), (50, 90)),
+                    TestFiles.Entity("ATTRIB", "0", 256, (10, 95), (20, 104), (40, 4), (1, "TAG-1"), (2, "T"), (70, 0)),
+                    new (int, object)[] { (0, "SEQEND"), (8, "0") }))
                 .Append((0, "EOF")));
 
             var dwf = CadConverterService.ConvertCadFormat(input, dir, TestFiles.Options("*.dwf (ASCII DWF)"));
             Assert.True(dwf.Success, dwf.Message);
             using var zip = ZipFile.OpenRead(dwf.OutputPath);
             using var reader = new StreamReader(zip.GetEntry("Presentation/insert.w2d.xml")!.Open());
-            var polylines = XDocument.Parse(reader.ReadToEnd()).Descendants().Where(e => e.Name.LocalName == "Polyline")
+            var w2d = XDocument.Parse(reader.ReadToEnd());
+            var polylines = w2d.Descendants().Where(e => e.Name.LocalName == "Polyline")
                 .Select(p => p.Elements().Select(pt => ((double)pt.Attribute("X")!, (double)pt.Attribute("Y")!)).ToList()).ToList();
             void Near((double, double) expected, (double, double) actual)
             {
@@ -209,6 +213,10 @@ namespace CadConverter.Tests
             // the arc of radius 5 from 0° to 90° now runs from 90° to 180° with radius 10
             Near((100, 110), polylines[1][0]);
             Near((90, 100), polylines[1][^1]);
+            // the attribute is stored where it is drawn and stays there
+            var text = w2d.Descendants().Single(e => e.Name.LocalName == "Text");
+            Assert.Equal("TAG-1", text.Value);
+            Near((95, 104), ((double)text.Attribute("X")!, (double)text.Attribute("Y")!));
         }
 
         [Fact]

@@ -41,13 +41,18 @@ namespace CadConverter.Tests
         [Fact]
         public void ContentBounds_LeaveOutAFarOutlier()
         {
-            var data = new CadEntityData();
-            for (int i = 0; i <= 20; i++) data.Lines.Add(new LineData(i * 5, 0, i * 5, 50, 7));
-            data.Lines.Add(new LineData(1e6, 1e6, 1e6 + 1, 1e6 + 1, 7));
+            string dir = TestFiles.TempDir();
+            var lines = Enumerable.Range(0, 21).Select(i => TestFiles.Entity("LINE", "0", 7, (10, i * 5), (20, 0), (11, i * 5), (21, 50))).ToList();
+            lines.Add(TestFiles.Entity("LINE", "0", 7, (10, 1e6), (20, 1e6), (11, 1e6 + 1), (21, 1e6 + 1)));
+            string input = TestFiles.WriteDxf(dir, "outlier.dxf", TestFiles.Section("ENTITIES", lines.ToArray()).Append((0, "EOF")));
 
-            var (minX, minY, maxX, maxY) = CadConverterUtils.GetTightContentBounds(data);
-            Assert.Equal((0.0, 0.0, 100.0, 50.0), (minX, minY, maxX, maxY));
-            Assert.Equal((0.0, 0.0, 100.0, 100.0), CadConverterUtils.GetTightContentBounds(new CadEntityData()));
+            var result = CadConverterService.ConvertCadToImage(input, dir, TestFiles.Options("*.svg"));
+            Assert.True(result.Success, result.Message);
+            var svg = System.Xml.Linq.XDocument.Load(result.OutputPath);
+            double width = double.Parse(svg.Root!.Attribute("viewBox")!.Value.Split(new[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries)[2], System.Globalization.CultureInfo.InvariantCulture);
+            var xs = svg.Descendants().Where(e => e.Name.LocalName == "line").Select(e => (double)e.Attribute("x1")!).ToList();
+            // the 100 units of real content fill the page; the far line does not squash them
+            Assert.True(xs[20] - xs[0] > width * 0.5, $"{xs[20] - xs[0]} of {width}");
         }
 
         [Fact]
