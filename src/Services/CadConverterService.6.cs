@@ -180,7 +180,7 @@ namespace CadConverter.Services
                     var prev = letters[i - 1];
 
                     // 判定是否在同一行（基线接近）且水平距离小
-                    bool sameLine = Math.Abs(curr.GlyphRectangle.Bottom - prev.GlyphRectangle.Bottom) < 2.0;
+                    bool sameLine = Math.Abs(curr.StartBaseLine.Y - prev.StartBaseLine.Y) < 2.0;
                     // The allowed gap is half the current letter's width plus 2; a 10-wide letter
                     // may start up to 7 units after the previous one ends.
                     bool closeX = curr.GlyphRectangle.Left - prev.GlyphRectangle.Right < (curr.GlyphRectangle.Width * 0.5) + 2.0;

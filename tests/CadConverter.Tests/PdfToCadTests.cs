@@ -13,8 +13,8 @@ namespace CadConverter.Tests
     public class PdfToCadTests
     {
         /// <summary>
-        /// Two A4 pages: page 1 has a line, a filled rectangle and the text PAGE1; page 2 a line
-        /// and the text PAGE2. PDF coordinates run down from the top; CAD's run up.
+        /// Two A4 pages: page 1 has a line, a filled rectangle and the text "Page 1"; page 2 a line
+        /// and the text "Page 2". PDF coordinates run down from the top; CAD's run up.
         /// </summary>
         private static string TwoPagePdf(string dir)
         {
@@ -27,7 +27,7 @@ namespace CadConverter.Tests
                 using var gfx = XGraphics.FromPdfPage(page);
                 gfx.DrawLine(new XPen(XColors.Black, 1), 100, 100, 300, 100);
                 if (n == 1) gfx.DrawRectangle(XBrushes.Red, 100, 300, 200, 150);
-                gfx.DrawString("PAGE" + n, font, XBrushes.Black, 100, 600);
+                gfx.DrawString("Page " + n, font, XBrushes.Black, 100, 600);
             }
             doc.Save(path);
             return path;
@@ -57,8 +57,8 @@ namespace CadConverter.Tests
             Assert.Equal(new[] { 100.0, 300.0 }, new[] { solid.FirstCorner, solid.SecondCorner, solid.ThirdCorner, solid.FourthCorner }.Select(c => c.X).Distinct().OrderBy(x => x));
             Assert.Equal(new[] { pageHeight - 450, pageHeight - 300 }, new[] { solid.FirstCorner, solid.SecondCorner, solid.ThirdCorner, solid.FourthCorner }.Select(c => System.Math.Round(c.Y, 3)).Distinct().OrderBy(y => y));
             var texts = doc.Entities.OfType<TextEntity>().ToDictionary(t => t.Value);
-            Assert.InRange(texts["PAGE1"].InsertPoint.Y, pageHeight - 610, pageHeight - 590);
-            Assert.InRange(texts["PAGE2"].InsertPoint.Y, -610, -590);
+            Assert.InRange(texts["Page 1"].InsertPoint.Y, pageHeight - 610, pageHeight - 590);
+            Assert.InRange(texts["Page 2"].InsertPoint.Y, -610, -590);
         }
 
         [Fact]
@@ -84,7 +84,7 @@ namespace CadConverter.Tests
             Assert.Equal(2, files.Count);
             Assert.StartsWith("drawing_1_", files[0]);
             Assert.StartsWith("drawing_2_", files[1]);
-            Assert.Equal("PAGE2", Read(Path.Combine(splitDir, files[1]!)).Entities.OfType<TextEntity>().Single().Value);
+            Assert.Equal("Page 2", Read(Path.Combine(splitDir, files[1]!)).Entities.OfType<TextEntity>().Single().Value);
         }
     }
 }
