@@ -98,7 +98,7 @@ namespace ACadSharp.IO
         private static void ReadAscii(byte[] data, List<DxfPair> pairs)
         {
             var text = DxfCodes.Latin1.GetString(data);
-            int start = text.Length > 0 && text[0] == '\u00ef' && text.StartsWith("\u00ef\u00bb\u00bf") ? 3 : 0;
+            int start = text.StartsWith("\u00ef\u00bb\u00bf") ? 3 : 0;
             var lines = text.Substring(start).Split('\n');
             for (int i = 0; i + 1 < lines.Length; i += 2)
             {
@@ -178,6 +178,7 @@ namespace ACadSharp.IO
 
         private void ReadTables()
         {
+            var vportsRead = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             while (_pos < _pairs.Count)
             {
                 var p = _pairs[_pos++];
@@ -211,9 +212,10 @@ namespace ACadSharp.IO
                         dim.TextColor = new Color((short)rec.I(178, 0));
                         break;
                     case "VPORT":
+                        // Tiled views repeat *Active; the first record is the current view.
+                        if (!vportsRead.Add(name)) break;
                         var vport = _doc.VPorts[name];
                         if (vport == null) _doc.VPorts.Add(vport = new VPort(name));
-                        else if (name.Equals("*Active", StringComparison.OrdinalIgnoreCase) && vport.ViewHeight != 100) break;
                         vport.Center = new XY(rec.D(12), rec.D(22));
                         vport.ViewHeight = rec.D(40, 100);
                         break;
@@ -450,8 +452,9 @@ namespace ACadSharp.IO
                         else if (kind == 2)
                         {
                             var arc = new Hatch.BoundaryPath.Arc { Center = new XY(Next(10), Next(20)), Radius = Next(40), StartAngle = Next(50), EndAngle = Next(51) };
-                            // A clockwise edge keeps its angles measured the other way round.
-                            if (Next(73) == 0) (arc.StartAngle, arc.EndAngle) = (360 - arc.EndAngle, 360 - arc.StartAngle);
+                            // A clockwise edge (73 = 0) keeps its angles measured the other way round.
+                            bool ccw = i >= p.Count || p[i].Code != 73 || p[i++].AsInt != 0;
+                            if (!ccw) (arc.StartAngle, arc.EndAngle) = (360 - arc.EndAngle, 360 - arc.StartAngle);
                             path.Edges.Add(arc);
                         }
                         else

@@ -45,8 +45,12 @@ namespace CadConverter.Tests
             Assert.Single(names, n => n == "circle");
             Assert.Single(names, n => n == "path");
             Assert.Single(names, n => n == "polyline");
-            // the block's closed square and the solid
-            Assert.Equal(2, names.Count(n => n == "polygon"));
+            // the block's closed square, the solid and the two hatches: the solid one filled in
+            // cyan, the patterned one (a line and an arc edge) outlined in magenta
+            var polygons = svg.Descendants().Where(e => e.Name.LocalName == "polygon").Select(e => (string?)e.Attribute("style") ?? "").ToList();
+            Assert.Equal(4, polygons.Count);
+            Assert.Contains(polygons, style => style.Contains("fill:#00FFFF"));
+            Assert.Contains(polygons, style => style.Contains("stroke:#FF00FF"));
             var texts = svg.Descendants().Where(e => e.Name.LocalName == "text").Select(e => e.Value).ToList();
             Assert.Contains("HELLO", texts);
             Assert.Contains("A1", texts);

@@ -35,7 +35,8 @@ namespace CadConverter.Tests
 
         /// <summary>
         /// A drawing with a red line, a line on the red layer WALLS, an arc, a blue circle, a
-        /// polyline, a text, a green solid and an inserted block BOX (a square) with an attribute.
+        /// polyline, a text, a green solid, a solid and a patterned hatch, and an inserted block
+        /// BOX (a square) with an attribute.
         /// Everything lies within (0,0)-(100,50).
         /// </summary>
         public static string SampleDxf(string dir, string name = "sample.dxf") => WriteDxf(dir, name,
@@ -61,6 +62,12 @@ namespace CadConverter.Tests
                 Entity("LWPOLYLINE", "0", 256, (90, 3), (70, 0), (10, 10), (20, 10), (10, 30), (20, 10), (10, 30), (20, 20)),
                 Entity("TEXT", "0", 256, (10, 20), (20, 30), (40, 3), (1, "HELLO")),
                 Entity("SOLID", "0", 3, (10, 85), (20, 5), (11, 95), (21, 5), (12, 85), (22, 15), (13, 95), (23, 15)),
+                Entity("HATCH", "0", 4, (10, 0), (20, 0), (30, 0), (2, "SOLID"), (70, 1), (71, 0), (91, 1),
+                    (92, 2), (72, 0), (73, 1), (93, 4), (10, 40), (20, 36), (10, 48), (20, 36), (10, 48), (20, 44), (10, 40), (20, 44), (97, 0),
+                    (75, 0), (76, 1), (98, 0)),
+                Entity("HATCH", "0", 6, (10, 0), (20, 0), (30, 0), (2, "ANSI31"), (70, 0), (71, 0), (91, 1),
+                    (92, 1), (93, 2), (72, 1), (10, 5), (20, 40), (11, 15), (21, 40), (72, 2), (10, 10), (20, 40), (40, 5), (50, 0), (51, 180), (73, 1), (97, 0),
+                    (75, 0), (76, 1), (52, 0), (41, 1), (77, 0), (78, 0), (98, 0)),
                 Entity("INSERT", "0", 256, (66, 1), (2, "BOX"), (10, 60), (20, 5), (41, 1), (42, 1), (50, 0)),
                 Entity("ATTRIB", "0", 256, (10, 60), (20, 17), (40, 2), (1, "A1"), (2, "NAME"), (70, 0)),
                 new (int, object)[] { (0, "SEQEND"), (8, "0") }))
