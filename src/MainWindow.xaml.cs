@@ -685,22 +685,22 @@ namespace CadConverter
             switch (mode)
             {
                 case "CadToPdf":
-                    SelectMenu(MenuCadToPdf, "CadToPdf");
+                    NavigateToWorkPage("CadToPdf", MenuCadToPdf);
                     break;
                 case "CadToImage":
-                    SelectMenu(MenuCadToImage, "CadToImage");
+                    NavigateToWorkPage("CadToImage", MenuCadToImage);
                     break;
                 case "PdfToCad":
-                    SelectMenu(MenuPdfToCad, "PdfToCad");
+                    NavigateToWorkPage("PdfToCad", MenuPdfToCad);
                     break;
                 case "CadVersion":
-                    SelectMenu(MenuCadVersion, "CadVersion");
+                    NavigateToWorkPage("CadVersion", MenuCadVersion);
                     break;
                 case "CadFormat":
-                    SelectMenu(MenuCadFormat, "CadFormat");
+                    NavigateToWorkPage("CadFormat", MenuCadFormat);
                     break;
                 default:
-                    SelectMenu(MenuCadToPdf, "CadToPdf");
+                    NavigateToWorkPage("CadToPdf", MenuCadToPdf);
                     break;
             }
         }
@@ -732,8 +732,8 @@ namespace CadConverter
 
         /// <summary>
         /// Files from outside the window, such as command-line arguments, can switch mode.
-        /// ExpandPaths has already filtered by the current extension set, so the mode-switch branch
-        /// below can only run when the list holds a mixed set.
+        /// ExpandPaths keeps every extension the program converts, so a file of the other kind
+        /// switches the module below.
         /// </summary>
         public void AddFilesFromExternal(IEnumerable<string> files)
         {
@@ -743,7 +743,7 @@ namespace CadConverter
                 ? new[] { ".pdf" } 
                 : new[] { ".dwg", ".dxf" };
 
-            foreach (var file in ExpandPaths(files, validExts).ToList())
+            foreach (var file in ExpandPaths(files, new[] { ".dwg", ".dxf", ".pdf" }).ToList())
             {
                 var ext = System.IO.Path.GetExtension(file).ToLower();
                 if (!validExts.Contains(ext))

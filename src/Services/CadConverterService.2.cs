@@ -159,9 +159,10 @@ public static partial class CadConverterService
             var p3 = TransformPoint(solid.ThirdCorner.X, solid.ThirdCorner.Y);
             var corners = new List<(double X, double Y)> { p1, p2, p3 };
             // When the fourth corner equals the third within 0.001 in both X and Y, the shape is a
-            // triangle and the repeated corner is left out.
+            // triangle and the repeated corner is left out. Otherwise the outline runs first,
+            // second, fourth, third corner, so the fourth goes before the third.
             if (Math.Abs(solid.FourthCorner.X - solid.ThirdCorner.X) > 0.001 || Math.Abs(solid.FourthCorner.Y - solid.ThirdCorner.Y) > 0.001)
-                corners.Add(TransformPoint(solid.FourthCorner.X, solid.FourthCorner.Y));
+                corners.Insert(2, TransformPoint(solid.FourthCorner.X, solid.FourthCorner.Y));
 
             data.Solids.Add(new SolidData(corners, color));
         }

@@ -363,9 +363,10 @@ namespace CadConverter.Services
             var c1 = new Vector2(cleaned[1].X, cleaned[1].Y);
             var c2 = new Vector2(cleaned[2].X, cleaned[2].Y);
             // For a triangle the third corner is repeated as the fourth, the usual way a Solid
-            // holds three points.
+            // holds three points. A Solid's outline runs first, second, fourth, third corner, so
+            // the outline's last two corners are written swapped.
             var c3 = cleaned.Count == 4 ? new Vector2(cleaned[3].X, cleaned[3].Y) : new Vector2(cleaned[2].X, cleaned[2].Y);
-            var solid = new Solid(c0, c1, c2, c3) { Color = fillColor };
+            var solid = new Solid(c0, c1, c3, c2) { Color = fillColor };
             dxf.Entities.Add(solid);
         }
 

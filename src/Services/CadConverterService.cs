@@ -185,7 +185,7 @@ namespace CadConverter.Services
                         data.Polylines.Add(new PolylineData(p.Vertexes.Select(v => (v.X, v.Y)).ToList(), p.IsClosed, color, lw));
                         break;
                     case netDxf.Entities.Solid s:
-                        data.Solids.Add(new SolidData(new[] { s.FirstVertex, s.SecondVertex, s.ThirdVertex, s.FourthVertex }.Select(v => (v.X, v.Y)).ToList(), color));
+                        data.Solids.Add(new SolidData(new[] { s.FirstVertex, s.SecondVertex, s.FourthVertex, s.ThirdVertex }.Select(v => (v.X, v.Y)).ToList(), color));
                         break;
                     case netDxf.Entities.Text t:
                         data.Texts.Add(new TextData(t.Position.X, t.Position.Y, t.Value, t.Height, color));

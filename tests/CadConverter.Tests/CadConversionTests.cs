@@ -85,7 +85,8 @@ namespace CadConverter.Tests
                 Enumerable.Range(-1, 3).Any(dx => Enumerable.Range(-1, 3).Any(dy => colour(image[x + dx, y + dy])));
             Assert.True(Near(X(50), Y(0), c => c.R > 200 && c.G < 150 && c.B < 150), "red line");
             Assert.True(Near(X(60), Y(50), c => c.B > 200 && c.R < 150 && c.G < 150), "blue circle");
-            Assert.Equal(new Rgba32(0, 255, 0), image[X(90), Y(95)]);
+            // the solid's square is filled to its edges, not drawn as two triangles meeting at the middle
+            Assert.Equal(new Rgba32(0, 255, 0), image[X(82), Y(90)]);
             Assert.Equal(new Rgba32(255, 255, 255), image[X(50), Y(30)]);
             bool textDrawn = false;
             for (int x = X(0); x < X(8) && !textDrawn; x++)

@@ -56,6 +56,9 @@ namespace CadConverter.Tests
             Assert.Equal(1, solid.Color.Index);
             Assert.Equal(new[] { 100.0, 300.0 }, new[] { solid.FirstCorner, solid.SecondCorner, solid.ThirdCorner, solid.FourthCorner }.Select(c => c.X).Distinct().OrderBy(x => x));
             Assert.Equal(new[] { pageHeight - 450, pageHeight - 300 }, new[] { solid.FirstCorner, solid.SecondCorner, solid.ThirdCorner, solid.FourthCorner }.Select(c => System.Math.Round(c.Y, 3)).Distinct().OrderBy(y => y));
+            // a DXF solid's outline runs first, second, fourth, third corner
+            Assert.Equal(solid.FirstCorner.X, solid.ThirdCorner.X);
+            Assert.Equal(solid.SecondCorner.X, solid.FourthCorner.X);
             var texts = doc.Entities.OfType<TextEntity>().ToDictionary(t => t.Value);
             Assert.InRange(texts["Page 1"].InsertPoint.Y, pageHeight - 610, pageHeight - 590);
             Assert.InRange(texts["Page 2"].InsertPoint.Y, -610, -590);
