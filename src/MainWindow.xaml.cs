@@ -1222,11 +1222,11 @@ namespace CadConverter
             PaperSize.Items.Add(new ComboBoxItem { Content = "A4 (210mmx297mm)" });
             PaperSize.Items.Add(new ComboBoxItem { Content = "A5 (148mmx210mm)" });
             PaperSize.Items.Add(new ComboBoxItem { Content = "B0 (1000mmx1414mm)" });
-            PaperSize.Items.Add(new ComboBoxItem { Content = "B1 (520mmx740mm)" });
-            PaperSize.Items.Add(new ComboBoxItem { Content = "B2 (370mmx520mm)" });
-            PaperSize.Items.Add(new ComboBoxItem { Content = "B3 (260mmx370mm)" });
-            PaperSize.Items.Add(new ComboBoxItem { Content = "B4 (185mmx260mm)" });
-            PaperSize.Items.Add(new ComboBoxItem { Content = "B5 (130mmx185mm)" });
+            PaperSize.Items.Add(new ComboBoxItem { Content = "B1 (707mmx1000mm)" });
+            PaperSize.Items.Add(new ComboBoxItem { Content = "B2 (500mmx707mm)" });
+            PaperSize.Items.Add(new ComboBoxItem { Content = "B3 (353mmx500mm)" });
+            PaperSize.Items.Add(new ComboBoxItem { Content = "B4 (250mmx353mm)" });
+            PaperSize.Items.Add(new ComboBoxItem { Content = "B5 (176mmx250mm)" });
             // Index 4 is the A4 entry.
             PaperSize.SelectedIndex = 4;
         }

@@ -69,7 +69,7 @@ public static partial class CadConverterService
             var points = lwPoly.Vertices.Select(v => TransformPoint(v.Location.X, v.Location.Y)).ToList();
             data.Polylines.Add(new PolylineData(points, lwPoly.IsClosed, color, lw));
         }
-        else if (entity is Polyline poly)
+        else if (entity is Polyline poly && entity is not PolyfaceMesh)
         {
             var points = poly.Vertices.Select(v => TransformPoint(v.Location.X, v.Location.Y)).ToList();
             data.Polylines.Add(new PolylineData(points, poly.IsClosed, color, lw));
@@ -88,8 +88,8 @@ public static partial class CadConverterService
             if (!string.IsNullOrWhiteSpace(plainText))
             {
                 var (x, y) = TransformPoint(mtext.InsertPoint.X, mtext.InsertPoint.Y);
-                // Only the vertical scale is applied to text height.
-                data.Texts.Add(new TextData(x, y, plainText, mtext.Height * scaleY, color));
+                // Only the vertical scale is applied to text height; a mirrored scale keeps it positive.
+                data.Texts.Add(new TextData(x, y, plainText, mtext.Height * Math.Abs(scaleY), color));
             }
         }
         else if (entity is TextEntity text)
@@ -99,7 +99,7 @@ public static partial class CadConverterService
             if (entity is AttributeDefinition) return;
 
             var (x, y) = TransformPoint(text.InsertPoint.X, text.InsertPoint.Y);
-            data.Texts.Add(new TextData(x, y, text.Value, text.Height * scaleY, color));
+            data.Texts.Add(new TextData(x, y, text.Value, text.Height * Math.Abs(scaleY), color));
         }
         else if (entity is Hatch hatch)
         {
@@ -179,7 +179,6 @@ public static partial class CadConverterService
         }
         else if (entity is DimensionLinear dimLinear)
         {
-            // These points are transformed, but the computed text position further down is not.
             var defPoint = TransformPoint(dimLinear.DefinitionPoint.X, dimLinear.DefinitionPoint.Y);
             var p1 = TransformPoint(dimLinear.FirstPoint.X, dimLinear.FirstPoint.Y);
             var p2 = TransformPoint(dimLinear.SecondPoint.X, dimLinear.SecondPoint.Y);
@@ -216,7 +215,7 @@ public static partial class CadConverterService
             double m = dimLinear.Measurement;
             if (m > 0)
             {
-                var tm = dimLinear.TextMiddlePoint;
+                var tm = TransformPoint(dimLinear.TextMiddlePoint.X, dimLinear.TextMiddlePoint.Y);
                 // The measurement is shown rounded to a whole number, so 12.6 is shown as 13.
                 string textStr = m.ToString("F0");
                 double height = dimLinear.Style?.TextHeight ?? 2.5;
@@ -232,11 +231,9 @@ public static partial class CadConverterService
         }
         else if (entity is DimensionAligned dimAligned)
         {
-            // The aligned and fallback dimensions, leaders and multilines below use raw drawing
-            // coordinates and are not passed through TransformPoint.
-            var defPoint = dimAligned.DefinitionPoint;
-            var p1 = dimAligned.FirstPoint;
-            var p2 = dimAligned.SecondPoint;
+            var defPoint = TransformPoint(dimAligned.DefinitionPoint.X, dimAligned.DefinitionPoint.Y);
+            var p1 = TransformPoint(dimAligned.FirstPoint.X, dimAligned.FirstPoint.Y);
+            var p2 = TransformPoint(dimAligned.SecondPoint.X, dimAligned.SecondPoint.Y);
 
             int dimLineColor = dimAligned.Style?.DimensionLineColor.Index ?? color;
             int extLineColor = dimAligned.Style?.ExtensionLineColor.Index ?? color;
@@ -278,7 +275,7 @@ public static partial class CadConverterService
             double m = dimAligned.Measurement;
             if (m > 0)
             {
-                var tm = dimAligned.TextMiddlePoint;
+                var tm = TransformPoint(dimAligned.TextMiddlePoint.X, dimAligned.TextMiddlePoint.Y);
                 string textStr = m.ToString("F0");
                 double height = dimAligned.Style?.TextHeight ?? 2.5;
                 double scale = dimAligned.Style?.ScaleFactor ?? 100.0;
@@ -289,7 +286,7 @@ public static partial class CadConverterService
         }
         else if (entity is Dimension dimension)
         {
-            var tm = dimension.TextMiddlePoint;
+            var tm = TransformPoint(dimension.TextMiddlePoint.X, dimension.TextMiddlePoint.Y);
             double m = dimension.Measurement;
             int textColor = dimension.Style?.TextColor.Index ?? color;
             if (textColor == 0) textColor = color;
@@ -305,7 +302,7 @@ public static partial class CadConverterService
         }
         else if (entity is Leader leader)
         {
-            var points = leader.Vertices.ToList();
+            var points = leader.Vertices.Select(v => TransformPoint(v.X, v.Y)).ToList();
             // A leader needs two vertices to form a segment. Each consecutive pair becomes one
             // line, and arrowheads are not drawn.
             if (points.Count >= 2)
@@ -325,8 +322,8 @@ public static partial class CadConverterService
             {
                 for (int i = 0; i < vertices.Count - 1; i++)
                 {
-                    var p1 = vertices[i].Position;
-                    var p2 = vertices[i + 1].Position;
+                    var p1 = TransformPoint(vertices[i].Position.X, vertices[i].Position.Y);
+                    var p2 = TransformPoint(vertices[i + 1].Position.X, vertices[i + 1].Position.Y);
                     data.Lines.Add(new LineData(p1.X, p1.Y, p2.X, p2.Y, color));
                 }
             }

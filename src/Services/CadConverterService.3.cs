@@ -27,7 +27,8 @@ namespace CadConverter.Services
         /// </summary>
         private static void ReadBlockEntitiesWithBoundsCheck(Insert insert, CadEntityData data, int depth, 
             double validMinX, double validMaxX, double validMinY, double validMaxY,
-            int? parentColor = null, double? parentLineWeight = null)
+            int? parentColor = null, double? parentLineWeight = null,
+            double parentX = 0, double parentY = 0, double parentScaleX = 1, double parentScaleY = 1, double parentRotation = 0)
         {
             // Nesting deeper than ten levels is dropped silently, which bounds recursion for
             // self-referencing or very deep block chains.
@@ -38,11 +39,15 @@ namespace CadConverter.Services
 
             try
             {
-                var insertX = insert.InsertPoint.X;
-                var insertY = insert.InsertPoint.Y;
-                var scaleX = insert.XScale;
-                var scaleY = insert.YScale;
-                var rotation = insert.Rotation * Math.PI / 180;
+                // A nested insert is placed by its parent's transform, and the block's base point
+                // lands on the insert point.
+                var scaleX = parentScaleX * insert.XScale;
+                var scaleY = parentScaleY * insert.YScale;
+                var rotation = parentRotation + insert.Rotation * Math.PI / 180;
+                var (insertX, insertY) = TransformPoint(insert.InsertPoint.X, insert.InsertPoint.Y, parentX, parentY, parentScaleX, parentScaleY, parentRotation);
+                var (baseX, baseY) = TransformPoint(block.BlockEntity.BasePoint.X, block.BlockEntity.BasePoint.Y, 0, 0, scaleX, scaleY, rotation);
+                insertX -= baseX;
+                insertY -= baseY;
                 
                 // Colour index 0 is ByBlock: an insert that is itself ByBlock takes the colour
                 // handed down from its parent insert, so the value cascades through every nesting
@@ -191,14 +196,14 @@ namespace CadConverter.Services
                             // so ByBlock children inherit through the chain.
                             ReadBlockEntitiesWithBoundsCheck(subInsert, data, depth + 1, 
                                 validMinX, validMaxX, validMinY, validMaxY, 
-                                entityColor, entityLineWeight);
+                                entityColor, entityLineWeight, insertX, insertY, scaleX, scaleY, rotation);
                         }
                     }
                     catch { }
                 }
 
-                // Attribute positions are used as stored, with no insert transform, and are kept
-                // only when they fall inside the valid range.
+                // Attributes are stored already placed in the space that holds the insert, so only
+                // the parent transform applies; they are kept only inside the valid range.
                 foreach (var attrib in insert.Attributes)
                 {
                     try
@@ -211,13 +216,12 @@ namespace CadConverter.Services
                         
                         var attrColor = CadConverterUtils.GetEntityColor(attrib);
                         
-                        var x = attrib.InsertPoint.X;
-                        var y = attrib.InsertPoint.Y;
+                        var (x, y) = TransformPointSafe(attrib.InsertPoint.X, attrib.InsertPoint.Y, parentX, parentY, parentScaleX, parentScaleY, parentRotation);
                         
                         if (IsValidCoord(x) && IsValidCoord(y) &&
                             IsInValidRange(x, y))
                         {
-                            data.Texts.Add(new TextData(x, y, attrib.Value, attrib.Height, attrColor));
+                            data.Texts.Add(new TextData(x, y, attrib.Value, attrib.Height * Math.Abs(parentScaleY), attrColor));
                         }
                     }
                     catch { }
@@ -391,7 +395,7 @@ namespace CadConverter.Services
                 gfx.DrawRectangle(new PdfSharpCore.Drawing.XSolidBrush(bgColor), 0, 0, page.Width.Point, page.Height.Point);
                 
                 var defaultPen = new PdfSharpCore.Drawing.XPen(
-                    options.LineColor == "黑白" ? PdfSharpCore.Drawing.XColors.Black : PdfSharpCore.Drawing.XColors.Blue, 0.5);
+                    options.LineColor == "黑白" ? GetXColor(7, options.BgColor == "黑色") : PdfSharpCore.Drawing.XColors.Blue, 0.5);
                 
                 DrawEntitiesToPdf(gfx, data, bounds, scale, page.Width, page.Height, options, defaultPen, margin);
                 
@@ -429,8 +433,8 @@ namespace CadConverter.Services
             foreach (var solid in data.Solids)
             {
                 if (solid.Points.Count < 3) continue;
-                var brush = options.LineColor == "黑白" ? PdfSharpCore.Drawing.XBrushes.Black :
-                    new PdfSharpCore.Drawing.XSolidBrush(GetXColor(solid.Color, options.BgColor == "黑色"));
+                // 黑白 draws in colour 7: black on a white page, white on a black one.
+                var brush = new PdfSharpCore.Drawing.XSolidBrush(GetXColor(options.LineColor == "黑白" ? 7 : solid.Color, options.BgColor == "黑色"));
                 
                 // The CAD Y axis points up and the PDF Y axis points down, so Y is measured back
                 // from pageHeight. The same mapping is used for every entity type.
@@ -446,8 +450,7 @@ namespace CadConverter.Services
             // 绘制HATCH
             foreach (var hatch in data.Hatches)
             {
-                var brush = options.LineColor == "黑白" ? PdfSharpCore.Drawing.XBrushes.Black :
-                    new PdfSharpCore.Drawing.XSolidBrush(GetXColor(hatch.Color, options.BgColor == "黑色"));
+                var brush = new PdfSharpCore.Drawing.XSolidBrush(GetXColor(options.LineColor == "黑白" ? 7 : hatch.Color, options.BgColor == "黑色"));
                 
                 foreach (var boundary in hatch.Boundaries)
                 {
@@ -542,8 +545,7 @@ namespace CadConverter.Services
             foreach (var text in data.Texts)
             {
                 if (string.IsNullOrEmpty(text.Content)) continue;
-                var brush = options.LineColor == "黑白" ? PdfSharpCore.Drawing.XBrushes.Black :
-                    new PdfSharpCore.Drawing.XSolidBrush(GetXColor(text.Color, options.BgColor == "黑色"));
+                var brush = new PdfSharpCore.Drawing.XSolidBrush(GetXColor(options.LineColor == "黑白" ? 7 : text.Color, options.BgColor == "黑色"));
                 // Text size is clamped to the range 1 to 72 pt, so tiny text stays legible and
                 // huge text cannot overflow the page.
                 var font = GetPdfFont(Math.Clamp(text.Height * scale, 1.0, 72.0));
@@ -560,8 +562,7 @@ namespace CadConverter.Services
             // Line weight is in millimetres and converted to points at 72/25.4; zero or
             // ByLayer-style negative values fall back to 0.09 mm, about 0.255 pt.
             var penWidth = (lineWeight > 0 ? lineWeight : 0.09) * 72 / 25.4;
-            var penColor = options.LineColor == "黑白" ? PdfSharpCore.Drawing.XColors.Black :
-                GetXColor(colorIndex, options.BgColor == "黑色");
+            var penColor = GetXColor(options.LineColor == "黑白" ? 7 : colorIndex, options.BgColor == "黑色");
             
             var pen = new PdfSharpCore.Drawing.XPen(penColor, penWidth);
             // 圆角连接和端点，避免线条断开

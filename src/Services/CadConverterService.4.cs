@@ -89,8 +89,8 @@ namespace CadConverter.Services
                 // 20 and subtracts it from the height.
                 double scale = CadConverterUtils.CalculateScale(bounds, width - 40, height - 40);
                 
-                // 获取线条颜色
-                Color defaultColor = options.LineColor == "黑白" ? Color.Black : Color.Blue;
+                // 获取线条颜色（黑白：黑底用白色）
+                Color defaultColor = options.LineColor == "黑白" ? GetImageColorForIndex(7, options.BgColor) : Color.Blue;
                 bool useEntityColors = options.LineColor == "彩色";
                 
                 image.Mutate(ctx =>
@@ -490,7 +490,7 @@ namespace CadConverter.Services
                 }
                 
                 bool useEntityColors = options.LineColor == "彩色";
-                var defaultSvgColor = new SvgColourServer(options.LineColor == "黑白" ? System.Drawing.Color.Black : System.Drawing.Color.Blue);
+                var defaultSvgColor = options.LineColor == "黑白" ? GetSvgColorForIndex(7, options.BgColor) : new SvgColourServer(System.Drawing.Color.Blue);
                 
                 // 计算内容尺寸阈值（用于过滤异常超大的实体）
                 double maxContentSize = Math.Sqrt(contentWidth * contentWidth + contentHeight * contentHeight);

@@ -398,9 +398,9 @@ namespace CadConverter.Services
                 {
                     if (faceRecord == null) continue;
                     // Polyface face indices are 1-based. Zero or out-of-range slots are dropped,
-                    // so triangles (Index4 = 0) work. Negative indices, which mark hidden edges,
-                    // are also dropped.
-                    var indices = new[] { faceRecord.Index1, faceRecord.Index2, faceRecord.Index3, faceRecord.Index4 };
+                    // so triangles (Index4 = 0) work. A negative index marks a hidden edge and
+                    // still names its vertex.
+                    var indices = new[] { faceRecord.Index1, faceRecord.Index2, faceRecord.Index3, faceRecord.Index4 }.Select(i => Math.Abs(i));
                     var faceVertices = indices
                         .Where(idx => idx > 0 && idx <= vertices.Count)
                         .Select(idx => vertices[idx - 1])

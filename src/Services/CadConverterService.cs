@@ -145,9 +145,8 @@ namespace CadConverter.Services
             // Ozel layout'lardan varlik oku (NetDxfConverter ile uyumlu: Model disindaki tum layout'lar)
             foreach (var layout in doc.Layouts)
             {
-                // Any layout whose name contains MODEL is skipped because model space was already
-                // read above; this also skips paper layouts whose names merely contain that word.
-                if (layout.Name.ToUpper().Contains("MODEL")) continue;
+                // The Model layout is skipped because model space was already read above.
+                if (layout.Name.Equals("Model", StringComparison.OrdinalIgnoreCase)) continue;
                 // A layout without a block record has no entities to read.
                 if (layout.AssociatedBlock == null) continue;
                 foreach (var entity in layout.AssociatedBlock.Entities)
@@ -227,6 +226,11 @@ namespace CadConverter.Services
             // at (10,0), scale 2, rotation 90°, insert point (1,0) gives (10 + 0, 0 + 2) = (10,2).
             double insertX = parentX + (insert.InsertPoint.X * parentScaleX * cos - insert.InsertPoint.Y * parentScaleY * sin);
             double insertY = parentY + (insert.InsertPoint.X * parentScaleX * sin + insert.InsertPoint.Y * parentScaleY * cos);
+            // Block geometry is drawn relative to the block's base point, which lands on the insert
+            // point: the scaled and rotated base point is taken off the offset.
+            var (baseX, baseY) = TransformPoint(insert.Block.BlockEntity.BasePoint.X, insert.Block.BlockEntity.BasePoint.Y, 0, 0, totalScaleX, totalScaleY, totalRotation);
+            insertX -= baseX;
+            insertY -= baseY;
             
             // Block'taki her entity için transformation uygula
             foreach (var entity in insert.Block.Entities)

@@ -220,7 +220,7 @@ public static class CadConverterUtils
             
             {180, (63,0,255)}, {181, (159,127,255)}, {182, (51,0,204)}, {183, (127,102,204)}, {184, (38,0,153)}, {185, (95,76,153)}, {186, (31,0,127)}, {187, (79,63,127)}, {188, (19,0,76)}, {189, (47,38,76)},
 
-            {190, (127,0,255)}, {191, (191,127,255)}, {192, (102,0,204)}, {193, (102,102,204)}, {194, (76,0,153)}, {195, (114,76,153)}, {196, (63,0,127)}, {197, (95,63,127)}, {198, (38,0,76)}, {199, (57,38,76)},
+            {190, (127,0,255)}, {191, (191,127,255)}, {192, (102,0,204)}, {193, (153,102,204)}, {194, (76,0,153)}, {195, (114,76,153)}, {196, (63,0,127)}, {197, (95,63,127)}, {198, (38,0,76)}, {199, (57,38,76)},
             
             {200, (191,0,255)}, {201, (223,127,255)}, {202, (153,0,204)}, {203, (178,102,204)}, {204, (114,0,153)}, {205, (133,76,153)}, {206, (95,0,127)}, {207, (111,63,127)}, {208, (57,0,76)}, {209, (66,38,76)},
             
@@ -368,11 +368,11 @@ public static class CadConverterUtils
         if (paperSize.StartsWith("A4")) return (210, 297);
         if (paperSize.StartsWith("A5")) return (148, 210);
         if (paperSize.StartsWith("B0")) return (1000, 1414);
-        if (paperSize.StartsWith("B1")) return (520, 740);
-        if (paperSize.StartsWith("B2")) return (370, 520);
-        if (paperSize.StartsWith("B3")) return (260, 370);
-        if (paperSize.StartsWith("B4")) return (185, 260);
-        if (paperSize.StartsWith("B5")) return (130, 185);
+        if (paperSize.StartsWith("B1")) return (707, 1000);
+        if (paperSize.StartsWith("B2")) return (500, 707);
+        if (paperSize.StartsWith("B3")) return (353, 500);
+        if (paperSize.StartsWith("B4")) return (250, 353);
+        if (paperSize.StartsWith("B5")) return (176, 250);
         return (210, 297); // Default A4
     }
 

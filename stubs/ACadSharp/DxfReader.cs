@@ -237,7 +237,7 @@ namespace ACadSharp.IO
                 string name = rec.S(2) ?? "";
                 var block = _doc.BlockRecords[name];
                 if (block == null) _doc.BlockRecords.Add(block = new BlockRecord(name));
-                block.BasePoint = rec.P(10);
+                block.BlockEntity.BasePoint = rec.P(10);
                 foreach (var (entity, _) in ReadEntities("ENDBLK"))
                     block.Entities.Add(entity);
                 NextRecord();

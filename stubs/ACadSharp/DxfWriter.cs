@@ -217,7 +217,7 @@ namespace ACadSharp.IO
                 if (IsPaper(block)) Add(67, (short)1);
                 Add(8, "0"); Add(100, "AcDbBlockBegin"); Add(2, block.Name);
                 Add(70, (short)(block.Name.StartsWith("*") && !IsModel(block) && !block.Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase) ? 1 : 0));
-                Point(10, block.BasePoint); Add(3, block.Name); Add(1, "");
+                Point(10, block.BlockEntity.BasePoint); Add(3, block.Name); Add(1, "");
                 if (!IsModel(block) && !IsPaper(block))
                     foreach (var entity in block.Entities) WriteEntity(entity, owner, false);
                 Add(0, "ENDBLK"); Add(5, NewHandle()); Add(330, owner); Add(100, "AcDbEntity");
@@ -310,21 +310,6 @@ namespace ACadSharp.IO
                     Add(43, lw.ConstantWidth);
                     foreach (var v in lw.Vertices) { Add(10, v.Location.X); Add(20, v.Location.Y); }
                     break;
-                case Polyline pl:
-                {
-                    Common("POLYLINE", pl, owner, paper);
-                    Add(100, pl.Is3D ? "AcDb3dPolyline" : "AcDb2dPolyline"); Add(66, (short)1); Point(10, 0, 0, 0);
-                    Add(70, (short)((pl.IsClosed ? 1 : 0) | (pl.Is3D ? 8 : 0)));
-                    string polyHandle = (_nextHandle - 1).ToString("X");
-                    foreach (var v in pl.Vertices)
-                    {
-                        Common("VERTEX", pl, polyHandle, paper);
-                        Add(100, "AcDbVertex"); Add(100, pl.Is3D ? "AcDb3dPolylineVertex" : "AcDb2dVertex");
-                        Point(10, v.Location); Add(70, (short)(pl.Is3D ? 32 : 0));
-                    }
-                    Seqend(polyHandle, pl, paper);
-                    break;
-                }
                 case PolyfaceMesh mesh:
                 {
                     Common("POLYLINE", mesh, owner, paper);
@@ -343,6 +328,21 @@ namespace ACadSharp.IO
                         Add(71, f.Index1); Add(72, f.Index2); Add(73, f.Index3); Add(74, f.Index4);
                     }
                     Seqend(polyHandle, mesh, paper);
+                    break;
+                }
+                case Polyline pl:
+                {
+                    Common("POLYLINE", pl, owner, paper);
+                    Add(100, pl.Is3D ? "AcDb3dPolyline" : "AcDb2dPolyline"); Add(66, (short)1); Point(10, 0, 0, 0);
+                    Add(70, (short)((pl.IsClosed ? 1 : 0) | (pl.Is3D ? 8 : 0)));
+                    string polyHandle = (_nextHandle - 1).ToString("X");
+                    foreach (var v in pl.Vertices)
+                    {
+                        Common("VERTEX", pl, polyHandle, paper);
+                        Add(100, "AcDbVertex"); Add(100, pl.Is3D ? "AcDb3dPolylineVertex" : "AcDb2dVertex");
+                        Point(10, v.Location); Add(70, (short)(pl.Is3D ? 32 : 0));
+                    }
+                    Seqend(polyHandle, pl, paper);
                     break;
                 }
                 case Spline s:

@@ -88,9 +88,9 @@ namespace ACadSharp.Entities
         public short Index4 { get; set; }
     }
 
-    public class PolyfaceMesh : Entity
+    /// <summary>A POLYLINE of polyface mesh vertices and face records; like ACadSharp's, it is a Polyline.</summary>
+    public class PolyfaceMesh : Polyline
     {
-        public List<Vertex> Vertices { get; } = new List<Vertex>();
         public List<VertexFaceRecord> Faces { get; } = new List<VertexFaceRecord>();
     }
 

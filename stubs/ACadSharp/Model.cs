@@ -196,8 +196,17 @@ namespace ACadSharp.Tables
     public class BlockRecord : TableEntry
     {
         public EntityCollection Entities { get; }
-        internal CSMath.XYZ BasePoint { get; set; }
+        public Blocks.Block BlockEntity { get; } = new Blocks.Block();
         public BlockRecord(string name) : base(name) { Entities = new EntityCollection(this); }
+    }
+}
+
+namespace ACadSharp.Blocks
+{
+    /// <summary>The BLOCK record that opens a block definition: its base point.</summary>
+    public class Block
+    {
+        public CSMath.XYZ BasePoint { get; set; }
     }
 }
 

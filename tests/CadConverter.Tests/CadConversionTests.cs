@@ -30,6 +30,12 @@ namespace CadConverter.Tests
             Assert.True(page.Paths.Count >= 7, $"{page.Paths.Count} paths");
             // wider than tall, so the A4 page is turned to landscape
             Assert.True(page.Width > page.Height);
+
+            // 黑白 on a black page draws in white
+            var bw = CadConverterService.ConvertCadToPdf(TestFiles.SampleDxf(dir, "bw.dxf"), dir, TestFiles.Options("*.pdf", o => { o.LineColor = "黑白"; o.BgColor = "黑色"; }));
+            Assert.True(bw.Success, bw.Message);
+            using var bwPdf = PdfDocument.Open(bw.OutputPath);
+            Assert.All(bwPdf.GetPage(1).Letters, l => Assert.Equal((1.0, 1.0, 1.0), l.Color.ToRGBValues()));
         }
 
         [Fact]
@@ -108,6 +114,11 @@ namespace CadConverter.Tests
                 Assert.Equal((width, height), (image.Width, image.Height));
                 Assert.True(image[5, 5].R < 10 && image[5, 5].G < 10 && image[5, 5].B < 10);
             }
+            // 黑白 on a black background draws in white
+            var bw = CadConverterService.ConvertCadToImage(input, dir, TestFiles.Options("*.png", o => { o.LineColor = "黑白"; o.BgColor = "黑色"; }));
+            Assert.True(bw.Success, bw.Message);
+            using var bwImage = Image.Load<Rgba32>(bw.OutputPath);
+            Assert.Equal(new Rgba32(255, 255, 255), bwImage[948, 132]);
         }
 
         [Fact]
@@ -222,6 +233,77 @@ namespace CadConverter.Tests
             var text = w2d.Descendants().Single(e => e.Name.LocalName == "Text");
             Assert.Equal("TAG-1", text.Value);
             Near((95, 104), ((double)text.Attribute("X")!, (double)text.Attribute("Y")!));
+        }
+
+        [Fact]
+        public void BlockContents_FollowTheBasePointAndTheInsert()
+        {
+            string dir = TestFiles.TempDir();
+            // block D, based at (5,5): a line, a linear and an aligned dimension, a leader, a
+            // multiline and a text; inserted at (200,0) doubled, and once more mirrored upside down
+            string input = TestFiles.WriteDxf(dir, "based.dxf",
+                TestFiles.Section("BLOCKS", new (int, object)[] { (0, "BLOCK"), (8, "0"), (2, "D"), (70, 0), (10, 5), (20, 5) },
+                    TestFiles.Entity("LINE", "0", 1, (10, 5), (20, 5), (11, 15), (21, 5)),
+                    TestFiles.Entity("DIMENSION", "0", 2, (2, "*D1"), (10, 15), (20, 8), (11, 10), (21, 8), (70, 0), (13, 5), (23, 5), (14, 15), (24, 5), (50, 0)),
+                    TestFiles.Entity("DIMENSION", "0", 3, (2, "*D2"), (10, 8), (20, 12), (11, 8), (21, 8.5), (70, 1), (13, 5), (23, 5), (14, 5), (24, 12)),
+                    TestFiles.Entity("LEADER", "0", 4, (76, 2), (10, 5), (20, 5), (10, 10), (20, 10)),
+                    TestFiles.Entity("MLINE", "0", 5, (40, 1), (72, 2), (10, 5), (20, 5), (11, 5), (21, 5), (11, 5), (21, 10)),
+                    TestFiles.Entity("TEXT", "0", 6, (10, 5), (20, 5), (40, 3), (1, "TXT")),
+                    new (int, object)[] { (0, "ENDBLK"), (8, "0") })
+                .Concat(TestFiles.Section("ENTITIES",
+                    TestFiles.Entity("INSERT", "0", 256, (2, "D"), (10, 200), (20, 0), (41, 2), (42, 2), (50, 0)),
+                    TestFiles.Entity("INSERT", "0", 256, (2, "D"), (10, 0), (20, 0), (41, 1), (42, -1), (50, 0))))
+                .Append((0, "EOF")));
+
+            var dwf = CadConverterService.ConvertCadFormat(input, dir, TestFiles.Options("*.dwf (ASCII DWF)"));
+            Assert.True(dwf.Success, dwf.Message);
+            using var zip = ZipFile.OpenRead(dwf.OutputPath);
+            using var reader = new StreamReader(zip.GetEntry("Presentation/based.w2d.xml")!.Open());
+            var w2d = XDocument.Parse(reader.ReadToEnd());
+            var segments = w2d.Descendants().Where(e => e.Name.LocalName == "Polyline")
+                .Select(p => p.Elements().Select(pt => ((double)pt.Attribute("X")!, (double)pt.Attribute("Y")!)).ToList())
+                .Where(p => p.Count == 2).Select(p => (p[0], p[1])).ToList();
+            void HasSegment((double, double) a, (double, double) b) => Assert.Contains(segments, s =>
+                (Close(s.Item1, a) && Close(s.Item2, b)) || (Close(s.Item1, b) && Close(s.Item2, a)));
+            static bool Close((double X, double Y) p, (double X, double Y) q) => System.Math.Abs(p.X - q.X) < 1e-3 && System.Math.Abs(p.Y - q.Y) < 1e-3;
+            // the line from the base point lands on the insert point
+            HasSegment((200, 0), (220, 0));
+            // the linear dimension line 3 above it, the aligned one 3 to its right
+            HasSegment((200, 6), (220, 6));
+            HasSegment((206, 0), (206, 14));
+            // the leader and the multiline
+            HasSegment((200, 0), (210, 10));
+            HasSegment((200, 0), (200, 10));
+            var texts = w2d.Descendants().Where(e => e.Name.LocalName == "Text")
+                .Select(t => (t.Value, X: (double)t.Attribute("X")!, Y: (double)t.Attribute("Y")!, H: (double)t.Attribute("Height")!)).ToList();
+            Assert.Contains(texts, t => t.Value == "10" && Close((t.X, t.Y), (210, 6)));
+            Assert.Contains(texts, t => t.Value == "7" && Close((t.X, t.Y), (206, 7)));
+            Assert.Contains(texts, t => t.Value == "TXT" && Close((t.X, t.Y), (200, 0)) && t.H == 6);
+            // mirrored upside down, the text keeps a positive height
+            Assert.Contains(texts, t => t.Value == "TXT" && Close((t.X, t.Y), (0, 0)) && t.H == 3);
+        }
+
+        [Fact]
+        public void PolyfaceMesh_DrawsEachFaceWithAllItsCorners()
+        {
+            string dir = TestFiles.TempDir();
+            (int, object)[] Vertex(double x, double y) => new (int, object)[] { (0, "VERTEX"), (8, "0"), (10, x), (20, y), (70, 192) };
+            (int, object)[] Face(params int[] i) => new (int, object)[] { (0, "VERTEX"), (8, "0"), (10, 0), (20, 0), (70, 128), (71, i[0]), (72, i[1]), (73, i[2]), (74, i[3]) };
+            // two squares side by side; the second face hides its last edge (a negative index)
+            string input = TestFiles.WriteDxf(dir, "mesh.dxf", TestFiles.Section("ENTITIES",
+                    TestFiles.Entity("POLYLINE", "0", 3, (66, 1), (70, 64), (71, 6), (72, 2)),
+                    Vertex(0, 0), Vertex(10, 0), Vertex(10, 10), Vertex(0, 10), Vertex(20, 0), Vertex(20, 10),
+                    Face(1, 2, 3, 4), Face(2, 5, 6, -3),
+                    new (int, object)[] { (0, "SEQEND"), (8, "0") })
+                .Append((0, "EOF")));
+
+            var result = CadConverterService.ConvertCadToImage(input, dir, TestFiles.Options("*.svg"));
+            Assert.True(result.Success, result.Message);
+            var svg = XDocument.Load(result.OutputPath);
+            Assert.DoesNotContain(svg.Descendants(), e => e.Name.LocalName == "polyline");
+            var polygons = svg.Descendants().Where(e => e.Name.LocalName == "polygon").ToList();
+            Assert.Equal(2, polygons.Count);
+            Assert.All(polygons, p => Assert.Equal(8, ((string)p.Attribute("points")!).Split(new[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries).Length));
         }
 
         [Fact]

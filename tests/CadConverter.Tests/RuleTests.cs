@@ -61,6 +61,15 @@ namespace CadConverter.Tests
             Assert.Equal((297.0, 420.0), CadConverterUtils.GetPaperSizeMm("A3 (297mmx420mm)"));
             Assert.Equal((1000.0, 1414.0), CadConverterUtils.GetPaperSizeMm("B0 (1000mmx1414mm)"));
             Assert.Equal((210.0, 297.0), CadConverterUtils.GetPaperSizeMm("Letter"));
+            // the B series halves from B0, and each size is the PDF page that size sets
+            foreach (var name in new[] { "A0", "A3", "B0", "B1", "B2", "B3", "B4", "B5" })
+            {
+                var page = new PdfSharpCore.Pdf.PdfDocument().AddPage();
+                CadConverterUtils.SetPageSize(page, name, false);
+                var (width, height) = CadConverterUtils.GetPaperSizeMm(name);
+                Assert.Equal(page.Width.Millimeter, width, 0);
+                Assert.Equal(page.Height.Millimeter, height, 0);
+            }
             Assert.Equal(0.5, CadConverterUtils.CalculateScale((0, 0, 200, 100), 100, 100));
             // a single point counts as one unit wide; a zero-sized target falls back to 1
             Assert.Equal(40, CadConverterUtils.CalculateScale((5, 5, 5, 5), 40, 60));
