@@ -51,7 +51,9 @@ namespace CadConverter.Services
 
                 options.ProgressCallback?.Invoke(55);
                 // The exit code is not inspected. Success is judged only by whether the expected
-                // output file exists. The Inkscape run is given a 120000 ms timeout.
+                // output file exists, so a file left from an earlier run is removed first. The
+                // Inkscape run is given a 120000 ms timeout.
+                if (File.Exists(pngFile)) File.Delete(pngFile);
                 var (exitCode, stderr) = RunInkscape(inkscapePath, inkscapeArgs, 120000);
                 options.ProgressCallback?.Invoke(85);
 
@@ -101,7 +103,8 @@ namespace CadConverter.Services
                 CadConverterUtils.EnsureDirectoryExists(outputDir);
 
                 string baseName = Path.GetFileNameWithoutExtension(inputPath);
-                string ext = options.OutputFormat.ToLower().Trim();
+                // The format label names DWG or DXF; a label such as "*.dxf (… Binary DXF)" gives dxf.
+                string ext = options.OutputFormat.ToLower().Contains("dwg") ? "dwg" : "dxf";
                 string inputExt = Path.GetExtension(inputPath).ToLower();
 
                 // Unknown or null target labels fall back to AC1032. The versionName switch below
@@ -158,11 +161,9 @@ namespace CadConverter.Services
                         using (var reader = new ACadSharp.IO.DxfReader(tempDxf))
                         {
                             doc = reader.Read();
-                            // The temp file is deleted while the reader is still inside its using
-                            // block. A failed delete is ignored and leaves the file in the temp
-                            // folder.
-                            try { System.IO.File.Delete(tempDxf); } catch { }
                         }
+                        // The temp file is deleted once the reader has closed it.
+                        try { System.IO.File.Delete(tempDxf); } catch { }
                     }
                 }
 
@@ -279,8 +280,8 @@ namespace CadConverter.Services
                         using (var reader = new ACadSharp.IO.DxfReader(tempDxf))
                         {
                             doc = reader.Read();
-                            try { System.IO.File.Delete(tempDxf); } catch { }
                         }
+                        try { System.IO.File.Delete(tempDxf); } catch { }
                     }
                 }
                 else
@@ -392,8 +393,8 @@ namespace CadConverter.Services
   <Dependencies/>
   <Contents>
     <Content Type=""com.autodesk.dwf.ePlot"" Role=""2d"">
-      <Name>{fileName}</Name>
-      <Resource>Presentation/{fileName}.w2d.xml</Resource>
+      <Name>{System.Security.SecurityElement.Escape(fileName)}</Name>
+      <Resource>Presentation/{System.Security.SecurityElement.Escape(fileName)}.w2d.xml</Resource>
     </Content>
   </Contents>
 </Manifest>";
@@ -406,7 +407,7 @@ namespace CadConverter.Services
             sb.AppendLine(@"<?xml version=""1.0"" encoding=""UTF-8""?>");
             sb.AppendLine(@"<W2D xmlns=""http://schemas.autodesk.com/dwf/2007/w2d"">");
             sb.AppendLine(@"  <Units>Millimeters</Units>");
-            sb.AppendLine($"  <Extents MinX=\"{bounds.X1:F6}\" MinY=\"{bounds.Y1:F6}\" MaxX=\"{bounds.X2:F6}\" MaxY=\"{bounds.Y2:F6}\"/>");
+            sb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"  <Extents MinX=\"{bounds.X1:F6}\" MinY=\"{bounds.Y1:F6}\" MaxX=\"{bounds.X2:F6}\" MaxY=\"{bounds.Y2:F6}\"/>");
             sb.AppendLine(@"  <Graphics>");
 
             // 线条
@@ -414,8 +415,8 @@ namespace CadConverter.Services
             {
                 string color = CadConverterUtils.GetHexColor(line.Color);
                 sb.AppendLine($"    <Polyline Color=\"{color}\" Weight=\"1\">");
-                sb.AppendLine($"      <Point X=\"{line.X1:F6}\" Y=\"{line.Y1:F6}\"/>");
-                sb.AppendLine($"      <Point X=\"{line.X2:F6}\" Y=\"{line.Y2:F6}\"/>");
+                sb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"      <Point X=\"{line.X1:F6}\" Y=\"{line.Y1:F6}\"/>");
+                sb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"      <Point X=\"{line.X2:F6}\" Y=\"{line.Y2:F6}\"/>");
                 sb.AppendLine(@"    </Polyline>");
             }
 
@@ -431,7 +432,7 @@ namespace CadConverter.Services
                     double angle = s * Math.PI * 2 / 64;
                     double px = circle.CX + circle.Radius * Math.Cos(angle);
                     double py = circle.CY + circle.Radius * Math.Sin(angle);
-                    sb.AppendLine($"      <Point X=\"{px:F6}\" Y=\"{py:F6}\"/>");
+                    sb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"      <Point X=\"{px:F6}\" Y=\"{py:F6}\"/>");
                 }
                 sb.AppendLine(@"    </Polyline>");
             }
@@ -456,7 +457,7 @@ namespace CadConverter.Services
                     double angle = start + totalAngle * s / segs;
                     double px = arc.CX + arc.Radius * Math.Cos(angle);
                     double py = arc.CY + arc.Radius * Math.Sin(angle);
-                    sb.AppendLine($"      <Point X=\"{px:F6}\" Y=\"{py:F6}\"/>");
+                    sb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"      <Point X=\"{px:F6}\" Y=\"{py:F6}\"/>");
                 }
                 sb.AppendLine(@"    </Polyline>");
             }
@@ -470,7 +471,7 @@ namespace CadConverter.Services
                 sb.AppendLine($"    <Polyline Color=\"{color}\" Weight=\"1\" Closed=\"{poly.IsClosed.ToString().ToLower()}\">");
                 foreach (var (px, py) in poly.Points)
                 {
-                    sb.AppendLine($"      <Point X=\"{px:F6}\" Y=\"{py:F6}\"/>");
+                    sb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"      <Point X=\"{px:F6}\" Y=\"{py:F6}\"/>");
                 }
                 sb.AppendLine(@"    </Polyline>");
             }
@@ -480,9 +481,9 @@ namespace CadConverter.Services
             {
                 string color = CadConverterUtils.GetHexColor(text.Color);
                 // The text content is XML-escaped because it is placed as element text.
-                // Coordinates need no escaping.
+                // Coordinates need no escaping; numbers are written with a dot in any culture.
                 string escaped = System.Security.SecurityElement.Escape(text.Content);
-                sb.AppendLine($"    <Text X=\"{text.X:F6}\" Y=\"{text.Y:F6}\" Height=\"{text.Height:F6}\" Color=\"{color}\">{escaped}</Text>");
+                sb.AppendLine(System.Globalization.CultureInfo.InvariantCulture, $"    <Text X=\"{text.X:F6}\" Y=\"{text.Y:F6}\" Height=\"{text.Height:F6}\" Color=\"{color}\">{escaped}</Text>");
             }
 
             sb.AppendLine(@"  </Graphics>");
@@ -667,14 +668,21 @@ namespace CadConverter.Services
                     if (path.PointCount > 0)
                     {
                         // Curves are flattened to straight runs with a tolerance of 0.5 user
-                        // units, so a single Polyline2D can hold the whole path.
+                        // units. Each subpath (it begins at a Start point) becomes its own
+                        // Polyline2D, closed when its last point carries the CloseSubpath flag.
                         path.Flatten(null, 0.5f);
-                        var pts = path.PathPoints.Select(p => new netDxf.Vector2(p.X, docHeight - p.Y)).ToArray();
-                        if (pts.Length >= 2)
+                        var allPts = path.PathPoints;
+                        var types = path.PathTypes;
+                        for (int start = 0, end; start < allPts.Length; start = end)
                         {
-                            var poly = new netDxf.Entities.Polyline2D(pts);
-                            poly.Color = aci; poly.Lineweight = weight;
-                            dxf.Entities.Add(poly);
+                            for (end = start + 1; end < allPts.Length && (types[end] & 0x07) != 0; end++) { }
+                            var pts = allPts[start..end].Select(p => new netDxf.Vector2(p.X, docHeight - p.Y)).ToArray();
+                            if (pts.Length >= 2)
+                            {
+                                var poly = new netDxf.Entities.Polyline2D(pts, (types[end - 1] & 0x80) != 0);
+                                poly.Color = aci; poly.Lineweight = weight;
+                                dxf.Entities.Add(poly);
+                            }
                         }
                     }
                 }

@@ -30,12 +30,10 @@ namespace CadConverter.Services
                     for (int i = 1; i <= document.NumberOfPages; i++)
                     {
                         var page = document.GetPage(i);
-                        // Each page is drawn with all Y values shifted by the running offset, so
-                        // page n sits below page n-1 with no gap.
+                        // 移动到下一页（纵向拼接）: each page after the first is shifted down by its
+                        // own height, so its top meets the bottom of the page before, with no gap.
+                        if (i > 1) currentYOffset -= page.Height;
                         ProcessPdfPage(page, dxf, currentYOffset);
-
-                        // 移动到下一页（纵向拼接）
-                        currentYOffset -= page.Height;
                     }
                 }
 

@@ -82,16 +82,17 @@ namespace CadConverter.Services
                     int netDxfEntityCount = netDxfDoc != null ? netDxfDoc.Entities.All.Count() : 0;
                     int acadSharpEntityCount = doc.Entities.Count();
                     // If netDxf sees more top-level entities than ACadSharp, only its Line
-                    // entities are copied across, all on layer "0". Lines that ACadSharp already
-                    // read are added a second time.
+                    // entities are copied across, all on layer "0", and only those ACadSharp did
+                    // not already read.
                     if (netDxfDoc != null && netDxfEntityCount > acadSharpEntityCount)
                     {
+                        var readLines = doc.Entities.OfType<ACadSharp.Entities.Line>().Select(l => (l.StartPoint.X, l.StartPoint.Y, l.EndPoint.X, l.EndPoint.Y)).ToHashSet();
                         foreach (var netEntity in netDxfDoc.Entities.All)
                         {
                             if (netEntity.Type == netDxf.Entities.EntityType.Line)
                             {
                                 var netLine = netEntity as netDxf.Entities.Line;
-                                if (netLine != null)
+                                if (netLine != null && !readLines.Contains((netLine.StartPoint.X, netLine.StartPoint.Y, netLine.EndPoint.X, netLine.EndPoint.Y)))
                                 {
                                     var acadLine = new ACadSharp.Entities.Line(
                                         new CSMath.XYZ(netLine.StartPoint.X, netLine.StartPoint.Y, netLine.StartPoint.Z),
@@ -360,17 +361,17 @@ namespace CadConverter.Services
                 int result = Math.Max(acadSharpCount, netDxfCount);
 
                 // If both libraries report nothing for a file over 1000 bytes, a raw text scan
-                // counts the LINE, (LW)POLYLINE, CIRCLE and ARC markers. The patterns match only
-                // "\n" line endings.
+                // counts the LINE, (LW)POLYLINE, CIRCLE and ARC markers, with "\n" or "\r\n" line
+                // endings.
                 if (result == 0 && fileSize > 1000)
                 {
                     try
                     {
                         string dxfContent = File.ReadAllText(dxfPath);
-                        int estimatedByContent = Regex.Matches(dxfContent, @"\nLINE\n").Count
-                            + Regex.Matches(dxfContent, @"\nLWPOLYLINE\n|\nPOLYLINE\n").Count
-                            + Regex.Matches(dxfContent, @"\nCIRCLE\n").Count
-                            + Regex.Matches(dxfContent, @"\nARC\n").Count;
+                        int estimatedByContent = Regex.Matches(dxfContent, @"\nLINE\r?\n").Count
+                            + Regex.Matches(dxfContent, @"\nLWPOLYLINE\r?\n|\nPOLYLINE\r?\n").Count
+                            + Regex.Matches(dxfContent, @"\nCIRCLE\r?\n").Count
+                            + Regex.Matches(dxfContent, @"\nARC\r?\n").Count;
                         if (estimatedByContent > 0)
                         {
                             return estimatedByContent;
@@ -489,7 +490,7 @@ namespace CadConverter.Services
                 string? inkscapePath = CadConverterUtils.FindInkscapePath();
 
                 // Without the external tool, PdfPig extraction is the only route. If DWG
-                // conversion of its DXF fails, the DXF result is returned instead.
+                // conversion of its DXF fails, the DXF is saved in the output folder instead.
                 if (inkscapePath == null)
                 {
                     var fallbackResult = ConvertPdfToCadViaPdfPig(inputPath, dxfOutput, isBinary);
@@ -510,6 +511,10 @@ namespace CadConverter.Services
                             try { File.Delete(fallbackResult.OutputPath); } catch { }
                             return dwgResult;
                         }
+                        // As below: the temporary DXF is kept in the output folder in place of the DWG.
+                        string dxfPath = Path.Combine(outputDir, baseName + ".dxf");
+                        File.Move(fallbackResult.OutputPath, dxfPath, true);
+                        return new ConvertResult { Success = true, Message = "DWG 转换失败 (" + dwgResult.Message + ")，已保存为 DXF 格式", OutputPath = dxfPath };
                     }
                     return fallbackResult;
                 }
@@ -548,6 +553,10 @@ namespace CadConverter.Services
                             try { File.Delete(fallbackResult.OutputPath); } catch { }
                             return dwgResult;
                         }
+                        // As below: the temporary DXF is kept in the output folder in place of the DWG.
+                        string dxfPath = Path.Combine(outputDir, baseName + ".dxf");
+                        File.Move(fallbackResult.OutputPath, dxfPath, true);
+                        return new ConvertResult { Success = true, Message = "DWG 转换失败 (" + dwgResult.Message + ")，已保存为 DXF 格式", OutputPath = dxfPath };
                     }
                     return fallbackResult;
                 }
@@ -565,8 +574,9 @@ namespace CadConverter.Services
                         int r14Count = GetDxfEntityCount(r14Dxf);
                         if (r14Count > entityCount)
                         {
-                            try { File.Delete(dxfOutput); } catch { }
-                            dxfOutput = r14Dxf;
+                            // The R14 file takes the first export's place, which for DXF output
+                            // is the final output path.
+                            File.Move(r14Dxf, dxfOutput, true);
                             entityCount = r14Count;
                         }
                         else
@@ -700,6 +710,8 @@ namespace CadConverter.Services
                     try { process.Kill(true); } catch { }
                     return (false, $"Inkscape 执行超时({timeout/1000}s)，命令: {arguments}");
                 }
+                // The untimed wait returns once the redirected output has been read to its end.
+                process.WaitForExit();
 
                 string error = errorBuilder.ToString();
                 string filteredError = error;
@@ -728,19 +740,19 @@ namespace CadConverter.Services
             {
                 string content = File.ReadAllText(svgPath, Encoding.UTF8);
                 var sb = new StringBuilder(content.Length);
-                foreach (char c in content)
+                foreach (var c in content.EnumerateRunes())
                 {
-                    if (c <= 127)
+                    if (c.Value <= 127)
                     {
-                        sb.Append(c);
+                        sb.Append((char)c.Value);
                     }
                     else
                     {
                         // Non-ASCII characters become XML numeric character references, so text
                         // survives an ASCII rewrite. Example: '中' (U+4E2D) is written as
-                        // "&#x4E2D;". Characters outside the BMP are iterated as two UTF-16
-                        // surrogates, and each surrogate is escaped separately.
-                        sb.Append($"&#x{(int)c:X};");
+                        // "&#x4E2D;". A character outside the BMP is read as one code point, so
+                        // it is escaped whole.
+                        sb.Append($"&#x{c.Value:X};");
                     }
                 }
                 File.WriteAllText(svgPath, sb.ToString(), Encoding.ASCII);

@@ -144,6 +144,12 @@ namespace CadConverter.Tests
             var svg = CadConverterService.ConvertCadToImage(dxf.OutputPath, dir, TestFiles.Options("*.svg"));
             Assert.True(svg.Success, svg.Message);
             Assert.Contains(">HELLO<", File.ReadAllText(svg.OutputPath));
+
+            // a binary DXF label still names a .dxf file
+            var binary = CadConverterService.ConvertCadVersion(input, dir, TestFiles.Options("*.dxf (R2018-R2022 Binary DXF)", o => o.TargetVersion = "R2013-R2017 DWG"));
+            Assert.True(binary.Success, binary.Message);
+            Assert.Matches(@"^sample_R2013_\d{8}_\d{6}\.dxf$", Path.GetFileName(binary.OutputPath));
+            Assert.StartsWith("AutoCAD Binary DXF", File.ReadAllText(binary.OutputPath));
         }
 
         [Fact]

@@ -62,6 +62,24 @@ namespace CadConverter.Tests
             var texts = doc.Entities.OfType<TextEntity>().ToDictionary(t => t.Value);
             Assert.InRange(texts["Page 1"].InsertPoint.Y, pageHeight - 610, pageHeight - 590);
             Assert.InRange(texts["Page 2"].InsertPoint.Y, -610, -590);
+
+            // a landscape page after a portrait one sits its own height below it
+            string mixed = Path.Combine(dir, "mixed.pdf");
+            using (var pdf = new PdfSharpCore.Pdf.PdfDocument())
+            {
+                foreach (var orientation in new[] { PdfSharpCore.PageOrientation.Portrait, PdfSharpCore.PageOrientation.Landscape })
+                {
+                    var page = pdf.AddPage();
+                    page.Orientation = orientation;
+                    using var gfx = XGraphics.FromPdfPage(page);
+                    gfx.DrawLine(new XPen(XColors.Black, 1), 10, 10, 10, page.Height - 10);
+                }
+                pdf.Save(mixed);
+            }
+            var stacked = CadConverterService.ConvertPdfToCad(mixed, dir, TestFiles.Options("*.dxf (R2018-R2022 ASCII DXF)"));
+            Assert.True(stacked.Success, stacked.Message);
+            var ys = Read(stacked.OutputPath).Entities.OfType<LwPolyline>().Select(p => p.Vertices.Select(v => v.Location.Y).OrderBy(y => y).ToList()).OrderBy(y => y[0]).ToList();
+            Assert.Equal(new[] { -585.0, -10.0, 10.0, 832.0 }, ys.SelectMany(y => y).Select(y => System.Math.Round(y, 3)));
         }
 
         [Fact]
