@@ -69,9 +69,11 @@ namespace CadConverter
                                 if (files.Length > 0)
                                 {
                                     // Reuses an existing main window when there is one; otherwise
-                                    // it creates, registers and shows a new one.
+                                    // it creates, registers and shows a new one. Whether one exists
+                                    // is asked first, since a new window makes itself MainWindow.
+                                    bool isNew = Current.MainWindow is not CadConverter.MainWindow;
                                     var main = Current.MainWindow as MainWindow ?? new MainWindow();
-                                    if (Current.MainWindow == null)
+                                    if (isNew)
                                     {
                                         Current.MainWindow = main;
                                         main.Show();
@@ -83,7 +85,7 @@ namespace CadConverter
                                 }
                             }
                         }
-                        catch {}
+                        catch (Exception ex) { LogException("Convert", ex); }
                     }));
                 }
             }

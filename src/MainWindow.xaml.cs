@@ -716,7 +716,7 @@ namespace CadConverter
             {
                 if (System.IO.Directory.Exists(path))
                 {
-                    foreach (var file in System.IO.Directory.EnumerateFiles(path, "*.*", System.IO.SearchOption.AllDirectories))
+                    foreach (var file in System.IO.Directory.EnumerateFiles(path, "*.*", new System.IO.EnumerationOptions { RecurseSubdirectories = true }))
                     {
                         var ext = System.IO.Path.GetExtension(file).ToLower();
                         if (validExts.Contains(ext)) yield return file;
@@ -841,7 +841,7 @@ namespace CadConverter
                 
                 if (_sidebarAdvList.Count > 0)
                 {
-                    foreach (var adv in _sidebarAdvList)
+                    foreach (var adv in _sidebarAdvList.ToList())
                     {
                         // A cached image file newer than three days is preferred. Without one, the
                         // image loads straight from its URL.
@@ -859,12 +859,11 @@ namespace CadConverter
                                 // open.
                                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
                                 bitmap.EndInit();
-                                // A slide whose image fails is skipped. Indexes in
-                                // _sidebarAdvImages can then differ from _sidebarAdvList, and a
-                                // click is matched to the banner list by position.
+                                // A slide whose image fails is dropped from both lists, so a click
+                                // matched by position opens the banner that is shown.
                                 _sidebarAdvImages.Add(bitmap);
                             }
-                            catch (Exception) { }
+                            catch (Exception) { _sidebarAdvList.Remove(adv); }
                         });
                     }
                     await Dispatcher.InvokeAsync(() =>
@@ -1322,8 +1321,10 @@ namespace CadConverter
                 
                 var allFiles = new List<string>();
                 var invalidFiles = new List<string>();
+                int countBefore = _fileItems.Count;
                 
-                foreach (var file in System.IO.Directory.GetFiles(folderDialog.FolderName, "*.*", System.IO.SearchOption.AllDirectories))
+                // Subfolders that can't be read are passed over.
+                foreach (var file in System.IO.Directory.GetFiles(folderDialog.FolderName, "*.*", new System.IO.EnumerationOptions { RecurseSubdirectories = true }))
                 {
                     string ext = System.IO.Path.GetExtension(file).ToLower();
                     if (validExtAllDir.Contains(ext))
@@ -1369,9 +1370,9 @@ namespace CadConverter
                 
                 if (invalidFiles.Count > 0)
                 {
-                    // Files already in the list are counted as successes even though AddFileItem
-                    // skips them.
-                    ShowUnsupportedFilesDialog(allFiles.Count, invalidFiles);
+                    // Only files that were added count: loading may be cancelled, and files already
+                    // in the list are skipped.
+                    ShowUnsupportedFilesDialog(_fileItems.Count - countBefore, invalidFiles);
                 }
                 
                 UpdateFileListVisibility();
@@ -1772,11 +1773,11 @@ namespace CadConverter
             }
 
             string? lastOutputDir = null;
-            // Iterates the live collection across awaits; adding or removing rows during the loop
-            // would throw.
-            foreach (var item in _fileItems)
+            // Iterates a copy, since rows may be added or removed, or the module switched, while a
+            // file converts; a row no longer in the list is not converted.
+            foreach (var item in _fileItems.ToList())
             {
-                if (item.Status == "转换成功") continue; // 已转换成功的跳过
+                if (item.Status == "转换成功" || !_fileItems.Contains(item)) continue; // 已转换成功的跳过
 
                 item.Status = "转换中...";
                 item.Progress = 5;

@@ -24,6 +24,7 @@ namespace CadConverter.Services
         private bool _iconAdded;
         private DropZoneWindow? _dropZone;
         private System.Drawing.Icon? _iconRef;
+        private IntPtr _hIcon;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct NOTIFYICONDATA
@@ -53,6 +54,9 @@ namespace CadConverter.Services
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern uint RegisterWindowMessage(string lpString);
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr LoadImage(IntPtr hInst, string lpszName, uint uType, int cxDesired, int cyDesired, uint fuLoad);
@@ -109,7 +113,7 @@ namespace CadConverter.Services
                 // 1. 优先从运行目录加载 app.ico
                 string icoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app.ico");
                 if (File.Exists(icoPath))
-                    return LoadImage(IntPtr.Zero, icoPath, IMAGE_ICON, 16, 16, LR_LOADFROMFILE);
+                    return _hIcon = LoadImage(IntPtr.Zero, icoPath, IMAGE_ICON, 16, 16, LR_LOADFROMFILE);
 
                 // 2. 尝试从 exe 关联图标提取
                 string exePath = Process.GetCurrentProcess().MainModule?.FileName ?? "";
@@ -216,7 +220,7 @@ namespace CadConverter.Services
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
-                RemoveNotifyIcon();
+                Dispose();
                 _app.Shutdown();
             });
         }
@@ -234,9 +238,14 @@ namespace CadConverter.Services
             _iconAdded = false;
         }
 
+        /// <summary>Removes the icon from the tray, then releases the icon it showed and the hidden window.</summary>
         public void Dispose()
         {
             RemoveNotifyIcon();
+            if (_hIcon != IntPtr.Zero) DestroyIcon(_hIcon);
+            _hIcon = IntPtr.Zero;
+            _iconRef?.Dispose();
+            _iconRef = null;
             _source?.Dispose();
         }
     }

@@ -64,7 +64,7 @@ namespace CadConverter.Services
                 if (!File.Exists(updaterPath))
                 {
                     // 开发环境可能位于项目根目录，尝试向上查找
-                    updaterPath = Path.Combine(Directory.GetParent(appDir)?.FullName ?? "", "updater.exe");
+                    updaterPath = Path.Combine(Directory.GetParent(appDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))?.FullName ?? "", "updater.exe");
                 }
                 
                 if (!File.Exists(updaterPath))
