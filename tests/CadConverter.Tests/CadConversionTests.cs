@@ -203,6 +203,18 @@ namespace CadConverter.Tests
             Assert.Contains("DWG", version.Message);
         }
 
+        /// <summary>The drawing part of a DWFX package, and each of its polylines as a list of points.</summary>
+        private static XDocument ReadW2d(string dwfPath, string name)
+        {
+            using var zip = ZipFile.OpenRead(dwfPath);
+            using var reader = new StreamReader(zip.GetEntry($"Presentation/{name}.w2d.xml")!.Open());
+            return XDocument.Parse(reader.ReadToEnd());
+        }
+
+        private static System.Collections.Generic.List<System.Collections.Generic.List<(double, double)>> W2dPolylines(XDocument w2d) =>
+            w2d.Descendants().Where(e => e.Name.LocalName == "Polyline")
+                .Select(p => p.Elements().Select(pt => ((double)pt.Attribute("X")!, (double)pt.Attribute("Y")!)).ToList()).ToList();
+
         [Fact]
         public void BlockInsert_IsMovedRotatedAndScaled()
         {
@@ -219,11 +231,8 @@ namespace CadConverter.Tests
 
             var dwf = CadConverterService.ConvertCadFormat(input, dir, TestFiles.Options("*.dwf (ASCII DWF)"));
             Assert.True(dwf.Success, dwf.Message);
-            using var zip = ZipFile.OpenRead(dwf.OutputPath);
-            using var reader = new StreamReader(zip.GetEntry("Presentation/insert.w2d.xml")!.Open());
-            var w2d = XDocument.Parse(reader.ReadToEnd());
-            var polylines = w2d.Descendants().Where(e => e.Name.LocalName == "Polyline")
-                .Select(p => p.Elements().Select(pt => ((double)pt.Attribute("X")!, (double)pt.Attribute("Y")!)).ToList()).ToList();
+            var w2d = ReadW2d(dwf.OutputPath, "insert");
+            var polylines = W2dPolylines(w2d);
             void Near((double, double) expected, (double, double) actual)
             {
                 Assert.Equal(expected.Item1, actual.Item1, 3);
@@ -263,12 +272,8 @@ namespace CadConverter.Tests
 
             var dwf = CadConverterService.ConvertCadFormat(input, dir, TestFiles.Options("*.dwf (ASCII DWF)"));
             Assert.True(dwf.Success, dwf.Message);
-            using var zip = ZipFile.OpenRead(dwf.OutputPath);
-            using var reader = new StreamReader(zip.GetEntry("Presentation/based.w2d.xml")!.Open());
-            var w2d = XDocument.Parse(reader.ReadToEnd());
-            var segments = w2d.Descendants().Where(e => e.Name.LocalName == "Polyline")
-                .Select(p => p.Elements().Select(pt => ((double)pt.Attribute("X")!, (double)pt.Attribute("Y")!)).ToList())
-                .Where(p => p.Count == 2).Select(p => (p[0], p[1])).ToList();
+            var w2d = ReadW2d(dwf.OutputPath, "based");
+            var segments = W2dPolylines(w2d).Where(p => p.Count == 2).Select(p => (p[0], p[1])).ToList();
             void HasSegment((double, double) a, (double, double) b) => Assert.Contains(segments, s =>
                 (Close(s.Item1, a) && Close(s.Item2, b)) || (Close(s.Item1, b) && Close(s.Item2, a)));
             static bool Close((double X, double Y) p, (double X, double Y) q) => System.Math.Abs(p.X - q.X) < 1e-3 && System.Math.Abs(p.Y - q.Y) < 1e-3;
