@@ -1315,7 +1315,7 @@ namespace CadConverter
                 // added stay.
                 _loadingCts = new CancellationTokenSource();
                 
-                string[] validExtAllDir = _currentMenu == "PdfToCad" 
+                string[] validExts = _currentMenu == "PdfToCad" 
                     ? new[] { ".pdf" } 
                     : new[] { ".dwg", ".dxf" };
                 
@@ -1327,7 +1327,7 @@ namespace CadConverter
                 foreach (var file in System.IO.Directory.GetFiles(folderDialog.FolderName, "*.*", new System.IO.EnumerationOptions { RecurseSubdirectories = true }))
                 {
                     string ext = System.IO.Path.GetExtension(file).ToLower();
-                    if (validExtAllDir.Contains(ext))
+                    if (validExts.Contains(ext))
                     {
                         allFiles.Add(file);
                     }

@@ -640,9 +640,9 @@ namespace CadConverter.Services
                     {
                         var svgColor = useEntityColors ? GetSvgColorForIndex(arc.Color, options.BgColor) : defaultSvgColor;
                         
-                        float getArcCenterX = TransformX(arc.CX);
-                        float getArcCenterY = TransformY(arc.CY);
-                        float getArcRadius = TransformSize(arc.Radius);
+                        float arcCenterX = TransformX(arc.CX);
+                        float arcCenterY = TransformY(arc.CY);
+                        float arcRadius = TransformSize(arc.Radius);
                         
                         // 计算起始和终止点
                         double startAngleRad = arc.StartAngle * Math.PI / 180;
@@ -660,17 +660,17 @@ namespace CadConverter.Services
                         {
                             // The sine is subtracted because the Y axis is flipped. This keeps the
                             // endpoints consistent with TransformY.
-                            double startX = getArcCenterX + getArcRadius * Math.Cos(startAngleRad);
-                            double startY = getArcCenterY - getArcRadius * Math.Sin(startAngleRad);
-                            double endX = getArcCenterX + getArcRadius * Math.Cos(endAngleRad);
-                            double endY = getArcCenterY - getArcRadius * Math.Sin(endAngleRad);
+                            double startX = arcCenterX + arcRadius * Math.Cos(startAngleRad);
+                            double startY = arcCenterY - arcRadius * Math.Sin(startAngleRad);
+                            double endX = arcCenterX + arcRadius * Math.Cos(endAngleRad);
+                            double endY = arcCenterY - arcRadius * Math.Sin(endAngleRad);
                             
                             // In the SVG arc command, large-arc is 1 for sweeps over 180 degrees.
                             // The sweep flag of 0 draws in the negative-angle direction of the
                             // screen, which is the CAD counter-clockwise direction once Y is
                             // flipped.
                             int largeArcFlag = sweepAngle > 180 ? 1 : 0;
-                            string arcPath = $"M {startX:F4} {startY:F4} A {getArcRadius:F4} {getArcRadius:F4} 0 {largeArcFlag} 0 {endX:F4} {endY:F4}";
+                            string arcPath = $"M {startX:F4} {startY:F4} A {arcRadius:F4} {arcRadius:F4} 0 {largeArcFlag} 0 {endX:F4} {endY:F4}";
                             
                             svgDoc.Children.Add(new SvgPath
                             {

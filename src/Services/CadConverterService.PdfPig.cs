@@ -78,7 +78,7 @@ namespace CadConverter.Services
 
                 // 根据 PDF 线条宽度计算 DXF 线宽 (PDF 1pt ≈ 0.3527mm)
                 double lineWeightMm = pdfPath.LineWidth * 0.3527;
-                var hatchLw = CadConverterUtils.MapToDxfLineWeight(lineWeightMm);
+                var strokeLineweight = CadConverterUtils.MapToDxfLineWeight(lineWeightMm);
 
                 foreach (var subPath in pdfPath)
                 {
@@ -139,7 +139,7 @@ namespace CadConverter.Services
                     var polyline = new Polyline2D(points)
                     {
                         Color = strokeColor,
-                        Lineweight = hatchLw,
+                        Lineweight = strokeLineweight,
                         IsClosed = isClosed
                     };
                     dxf.Entities.Add(polyline);

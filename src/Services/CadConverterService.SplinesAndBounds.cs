@@ -88,10 +88,10 @@ namespace CadConverter.Services
                 for (int i = degree; i >= r; i--)
                 {
                     int knotIdx = k - degree + i;
-                    double alpha = (knots[knotIdx + degree - r + 1] - knots[knotIdx]);
+                    double span = knots[knotIdx + degree - r + 1] - knots[knotIdx];
                     // A zero-length knot interval (repeated knots) would divide by zero; u falls
                     // back to 0, taking the left point.
-                    double u = alpha > 1e-10 ? (t - knots[knotIdx]) / alpha : 0;
+                    double u = span > 1e-10 ? (t - knots[knotIdx]) / span : 0;
                     // Z is dropped to 0; only the 2D projection is kept.
                     work[i] = new XYZ(
                         (1 - u) * work[i - 1].X + u * work[i].X,
@@ -327,8 +327,8 @@ namespace CadConverter.Services
                     {
                         for (int px = 0; px < bmp.Width; px++)
                         {
-                            var pl = bmp.GetPixel(px, py);
-                            double gray = pl.R * 0.3 + pl.G * 0.59 + pl.B * 0.11;
+                            var pixel = bmp.GetPixel(px, py);
+                            double gray = pixel.R * 0.3 + pixel.G * 0.59 + pixel.B * 0.11;
                             // Non-white pixels are darkened by 30 before the 200 threshold, so
                             // faint grey lines down to about 230 become black.
                             if (gray < 240) gray = Math.Max(0, gray - 30);

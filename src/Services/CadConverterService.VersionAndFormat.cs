@@ -33,11 +33,11 @@ namespace CadConverter.Services
                 // JPG, JPEG and BMP are not passed to Inkscape as export types. Inkscape renders
                 // them to a temporary PNG, and ImageSharp then re-encodes that PNG to the target
                 // format. Every other extension is handed to Inkscape directly as --export-type.
-                bool isChineseSupported = ext == "jpg" || ext == "jpeg" || ext == "bmp";
+                bool reencodeFromPng = ext == "jpg" || ext == "jpeg" || ext == "bmp";
 
                 string pngFile = outputPath;
                 string inkscapeArgs;
-                if (isChineseSupported)
+                if (reencodeFromPng)
                 {
                     // tempPng records the intermediate file so the finally block deletes it.
                     // pngFile points at whichever file Inkscape is expected to produce.
@@ -54,7 +54,7 @@ namespace CadConverter.Services
                 // output file exists, so a file left from an earlier run is removed first. The
                 // Inkscape run is given a 120000 ms timeout.
                 if (File.Exists(pngFile)) File.Delete(pngFile);
-                var (exitCode, stderr) = RunInkscape(inkscapePath, inkscapeArgs, 120000);
+                var (_, stderr) = RunInkscape(inkscapePath, inkscapeArgs, 120000);
                 options.ProgressCallback?.Invoke(85);
 
                 if (!File.Exists(pngFile))
@@ -62,7 +62,7 @@ namespace CadConverter.Services
                     return new ConvertResult { Success = false, Message = "Inkscape转换失败: " + stderr };
                 }
 
-                if (isChineseSupported)
+                if (reencodeFromPng)
                 {
                     using var image = SixLabors.ImageSharp.Image.Load(pngFile);
                     if (ext == "jpg" || ext == "jpeg")
@@ -520,7 +520,7 @@ namespace CadConverter.Services
             {
                 ctx.BackgroundColor(SixLabors.ImageSharp.Color.White);
                 // Every entity is drawn black at 1 px. Colours are not reproduced in the preview.
-                var pen = SixLabors.ImageSharp.Color.Black;
+                var color = SixLabors.ImageSharp.Color.Black;
 
                 const int MAX_THUMB_LINES = 400;
                 const int MAX_THUMB_POLYLINES = 200;
@@ -538,7 +538,7 @@ namespace CadConverter.Services
                     float y1 = (float)(size - 5 - (l.Y1 - bounds.Y1) * scale);
                     float x2 = (float)(5 + (l.X2 - bounds.X1) * scale);
                     float y2 = (float)(size - 5 - (l.Y2 - bounds.Y1) * scale);
-                    ctx.DrawLine(pen, 1, new SixLabors.ImageSharp.PointF(x1, y1), new SixLabors.ImageSharp.PointF(x2, y2));
+                    ctx.DrawLine(color, 1, new SixLabors.ImageSharp.PointF(x1, y1), new SixLabors.ImageSharp.PointF(x2, y2));
                 }
 
                 var thumbPolys = data.Polylines;
@@ -553,7 +553,7 @@ namespace CadConverter.Services
                         (float)(size - 5 - (p.Y - bounds.Y1) * scale)
                     )).ToArray();
                     if (pts.Length >= 2)
-                        ctx.DrawLine(pen, 1, pts);
+                        ctx.DrawLine(color, 1, pts);
                 }
             });
 

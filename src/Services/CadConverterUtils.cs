@@ -247,9 +247,9 @@ public static class CadConverterUtils
             double s = subIndex % 2 == 0 ? 1.0 : 0.5;
             // Shades darken in pairs: sub 0-1 are full value and 8-9 are 0.3. Odd subs are the
             // half-saturated tints.
-            double lValue = subIndex switch { 0 or 1 => 1.0, 2 or 3 => 0.8, 4 or 5 => 0.6, 6 or 7 => 0.45, _ => 0.3 };
+            double v = subIndex switch { 0 or 1 => 1.0, 2 or 3 => 0.8, 4 or 5 => 0.6, 6 or 7 => 0.45, _ => 0.3 };
 
-            return HsvToRgb(h, s, lValue);
+            return HsvToRgb(h, s, v);
         }
 
         if (index >= 250 && index <= 255)
