@@ -827,8 +827,8 @@ namespace CadConverter
         {
             try
             {
-                var advList04 = await AdvService.GetAdvListAsync("10015", "adv_position_04");
-                var advList05 = await AdvService.GetAdvListAsync("10015", "adv_position_05");
+                var advList04 = await AdvService.GetAdvListAsync(AuthService.SoftwareNumber, "adv_position_04");
+                var advList05 = await AdvService.GetAdvListAsync(AuthService.SoftwareNumber, "adv_position_05");
                 
                 // Clears both lists before filling them again, so opening the work page a second
                 // time does not add duplicate slides.
@@ -1023,7 +1023,7 @@ namespace CadConverter
         {
             try
             {
-                var advList = await AdvService.GetAdvListAsync("10015", "adv_position_01");
+                var advList = await AdvService.GetAdvListAsync(AuthService.SoftwareNumber, "adv_position_01");
                 if (advList != null && advList.Count > 0)
                 {
                     _topAdvList = advList;

@@ -675,11 +675,11 @@ namespace CadConverter.Services
                         var types = path.PathTypes;
                         for (int start = 0, end; start < allPts.Length; start = end)
                         {
-                            for (end = start + 1; end < allPts.Length && (types[end] & 0x07) != 0; end++) { }
+                            for (end = start + 1; end < allPts.Length && (types[end] & (byte)System.Drawing.Drawing2D.PathPointType.PathTypeMask) != 0; end++) { }
                             var pts = allPts[start..end].Select(p => new netDxf.Vector2(p.X, docHeight - p.Y)).ToArray();
                             if (pts.Length >= 2)
                             {
-                                var poly = new netDxf.Entities.Polyline2D(pts, (types[end - 1] & 0x80) != 0);
+                                var poly = new netDxf.Entities.Polyline2D(pts, (types[end - 1] & (byte)System.Drawing.Drawing2D.PathPointType.CloseSubpath) != 0);
                                 poly.Color = aci; poly.Lineweight = weight;
                                 dxf.Entities.Add(poly);
                             }

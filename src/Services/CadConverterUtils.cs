@@ -292,8 +292,8 @@ public static class CadConverterUtils
     {
         // Find the closest valid Lineweight enum from the list
         // Lineweight enum values are standard widths in 1/100 mm
-        return Enum.GetValues(typeof(Lineweight)).Cast<Lineweight>()
-            .Where(w => (int)w != -1 && (int)w != -2 && (int)w != -3) // ByLayer, ByBlock, Default
+        return Enum.GetValues<Lineweight>()
+            .Where(w => w != Lineweight.ByLayer && w != Lineweight.ByBlock && w != Lineweight.Default)
             .OrderBy(w => Math.Abs(((int)w / 100.0) - mm))
             .First();
     }
