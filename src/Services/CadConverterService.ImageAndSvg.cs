@@ -303,7 +303,7 @@ namespace CadConverter.Services
                         var options = new SixLabors.ImageSharp.Drawing.Processing.RichTextOptions(font)
                         {
                             // DXF 的 Y 是文字基线，这里上移约 0.8 个字高作为顶部位置
-                            Origin = new PointF(x, (float)(y - fontSize * 0.8f)),
+                            Origin = new PointF(x, y - fontSize * 0.8f),
                             // 设置为左上对齐
                             HorizontalAlignment = SixLabors.Fonts.HorizontalAlignment.Left,
                             VerticalAlignment = SixLabors.Fonts.VerticalAlignment.Top

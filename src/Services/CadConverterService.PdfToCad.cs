@@ -52,7 +52,6 @@ namespace CadConverter.Services
                     // skipped because they are already there. Add failures, such as an entity
                     // already being owned elsewhere, are swallowed.
                     var blocksToProcess = doc.BlockRecords.Where(b => !b.Name.Equals("*Paper_Space", StringComparison.OrdinalIgnoreCase)).ToList();
-                    int totalMoved = 0;
                     foreach (var block in blocksToProcess)
                     {
                         bool isModelSpace = block.Name.Equals("*Model_Space", StringComparison.OrdinalIgnoreCase);
@@ -68,7 +67,6 @@ namespace CadConverter.Services
                                 try
                                 {
                                     doc.Entities.Add(entity);
-                                    totalMoved++;
                                 }
                                 catch { }
                             }
@@ -394,7 +392,7 @@ namespace CadConverter.Services
             {
                 // Only X and Y are passed to the transform, so Z is ignored when faces are
                 // projected.
-                var vertices = (polyfaceMesh.Vertices)?.ToList() ?? new List<ACadSharp.Entities.Vertex>();
+                var vertices = polyfaceMesh.Vertices?.ToList() ?? new List<ACadSharp.Entities.Vertex>();
                 foreach (var faceRecord in polyfaceMesh.Faces)
                 {
                     if (faceRecord == null) continue;

@@ -525,15 +525,14 @@ namespace CadConverter.Services
                 const int MAX_THUMB_LINES = 400;
                 const int MAX_THUMB_POLYLINES = 200;
 
-                var thumbLines = data.Lines;
-                int lineCount = thumbLines.Count;
+                int lineCount = data.Lines.Count;
                 // Large drawings are thinned by drawing every n-th entity. For example, 1000 lines
                 // gives step 3, so 334 lines are drawn. Counts at or below the cap draw
                 // everything.
                 int lineStep = lineCount > MAX_THUMB_LINES ? (int)Math.Ceiling(lineCount / (double)MAX_THUMB_LINES) : 1;
                 for (int i = 0; i < lineCount; i += lineStep)
                 {
-                    var l = thumbLines[i];
+                    var l = data.Lines[i];
                     float x1 = (float)(5 + (l.X1 - bounds.X1) * scale);
                     float y1 = (float)(size - 5 - (l.Y1 - bounds.Y1) * scale);
                     float x2 = (float)(5 + (l.X2 - bounds.X1) * scale);
@@ -541,12 +540,11 @@ namespace CadConverter.Services
                     ctx.DrawLine(color, 1, new SixLabors.ImageSharp.PointF(x1, y1), new SixLabors.ImageSharp.PointF(x2, y2));
                 }
 
-                var thumbPolys = data.Polylines;
-                int polyCount = thumbPolys.Count;
+                int polyCount = data.Polylines.Count;
                 int polyStep = polyCount > MAX_THUMB_POLYLINES ? (int)Math.Ceiling(polyCount / (double)MAX_THUMB_POLYLINES) : 1;
                 for (int i = 0; i < polyCount; i += polyStep)
                 {
-                    var pl = thumbPolys[i];
+                    var pl = data.Polylines[i];
                     if (pl.Points.Count < 2) continue;
                     var pts = pl.Points.Select(p => new SixLabors.ImageSharp.PointF(
                         (float)(5 + (p.X - bounds.X1) * scale),

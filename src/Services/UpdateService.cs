@@ -40,12 +40,10 @@ namespace CadConverter.Services
                 {
                     string content = await response.Content.ReadAsStringAsync();
 
-                    UpdateInfo? updatedInfo = JsonSerializer.Deserialize<UpdateInfo>(
+                    return JsonSerializer.Deserialize<UpdateInfo>(
                         content, 
                         new JsonSerializerOptions { PropertyNameCaseInsensitive = true }
                     );
-                    
-                    return updatedInfo;
                 }
             }
             catch (Exception)
