@@ -11,7 +11,6 @@ using Bitmap = System.Drawing.Bitmap;
 using Rectangle = System.Drawing.Rectangle;
 using PdfSharpCore.Pdf;
 using Path = System.IO.Path;
-using Font = PdfSharpCore.Drawing.XFont;
 using Pen = System.Drawing.Pen;
 using Brush = System.Drawing.Brush;
 
@@ -577,7 +576,7 @@ namespace CadConverter.Services
             return PdfSharpCore.Drawing.XColor.FromArgb(color.R, color.G, color.B);
         }
 
-        private static Font GetPdfFont(double size)
+        private static PdfSharpCore.Drawing.XFont GetPdfFont(double size)
         {
             // Unicode encoding embeds the glyphs, which non-ASCII text requires.
             var options = new PdfSharpCore.Drawing.XPdfFontOptions(PdfFontEncoding.Unicode);
